@@ -1,0 +1,24 @@
+namespace seltevan.Design
+{
+    /// <summary>
+    /// Design-time source for Helper.ISearchTicket. It ignores the email and ticket id and always
+    /// returns the same fixed list.
+    /// </summary>
+    public class FakeSearchTicketService : Helper.ISearchTicket
+    {
+        public void GetTicketList(string email, string ticketId, System.Action<System.Collections.Generic.List<DrabeRia.JSON.TicketInfo>, Helper.SEARCH_STATUS> callback)
+        {
+            System.Collections.Generic.List<DrabeRia.JSON.TicketInfo> tickets = new System.Collections.Generic.List<DrabeRia.JSON.TicketInfo>()
+            {
+                // Set four items as fake data
+                new DrabeRia.JSON.TicketInfo { ticket_id= "3467", title = "Goofy Supporter", agent_name = "Alex Sample" },
+                new DrabeRia.JSON.TicketInfo { ticket_id= "7895", title = "Lazzy worker", agent_name = "Chris Example" },
+                new DrabeRia.JSON.TicketInfo { ticket_id= "7895", title = "Lazzy worker", agent_name = "Chris Example" },
+                new DrabeRia.JSON.TicketInfo { ticket_id= "7895", title = "Lazzy worker", agent_name = "Chris Example" }
+            };
+            // The callback runs synchronously, before GetTicketList returns, and always reports
+            // SUCCESS.
+            callback(tickets, Helper.SEARCH_STATUS.SUCCESS);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace seltevan.Helpers
+{
+    public enum MessageBoxButtonVM
+    {
+        OK,
+        OKCancel,
+        YesNo
+    }
+}

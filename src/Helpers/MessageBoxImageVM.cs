@@ -1,0 +1,10 @@
+namespace seltevan.Helpers
+{
+   public enum MessageBoxImageVM
+    {
+        None,
+        Information,
+        Question,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace seltevan.Helpers
+{
+    public enum MessageBoxResultVM
+    {
+        None,
+        OK,
+        Cancel,
+        Yes,
+        No
+    }
+}

@@ -1,0 +1,9 @@
+using GalaSoft.MvvmLight.Messaging;
+
+namespace seltevan.Helpers
+{
+    public class RepairPageMessage : MessageBase
+    {
+        public bool Show { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace seltevan.Helpers
+{
+    public enum StepState
+    {
+        Pending,
+        Running,
+        Completed
+    }
+}

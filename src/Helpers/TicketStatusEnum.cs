@@ -1,0 +1,13 @@
+namespace seltevan.Helpers
+{
+    public enum TicketStatusEnum
+    {
+        Success,
+        TooMany,
+        FailToCreate,
+        GrabFail,
+        UploadFail,
+        UploadExceeded,
+        Canceled
+    }
+}

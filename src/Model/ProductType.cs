@@ -1,0 +1,8 @@
+namespace seltevan.Model
+{
+    public enum ProductType
+    {
+        Consumer,
+        Business
+    }
+}

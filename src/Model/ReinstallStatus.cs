@@ -1,0 +1,12 @@
+namespace seltevan.Model
+{
+    public enum ReinstallStatus
+    {
+        Skipped,
+        Success,
+        NetworkFailure,
+        DownloadFailure,
+        DownloadAbort,
+        Canceled
+    }
+}

@@ -1,0 +1,10 @@
+namespace seltevan.Model
+{
+    public enum RepairOperation
+    {
+        None,
+        Clean,
+        Repair,
+        PostReboot
+    }
+}
