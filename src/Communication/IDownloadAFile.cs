@@ -7,6 +7,6 @@ namespace seltevan.Communication
     public interface IDownloadAFile
     {
         Task<DownloadData> Download(string sourceUri, bool overwrite, IEnumerable<KeyValuePair<string, string>> headers, CancellationToken cancellationToken);
-        Task<DownloadData> DownloadWholeFile(string url, CancellationToken cancelToken, IEnumerable<KeyValuePair<string, string>> headers);
+        Task<DownloadData> DownloadWholeFile(string url, CancellationToken cancelToken, IEnumerable<KeyValuePair<string, string>> headers = null);
     }
 }

@@ -134,7 +134,7 @@ namespace seltevan.Communication
         /// <param name="url"></param>
         /// <param name="cancelToken"></param>
         /// <returns></returns>
-        public async Task<DownloadData> DownloadWholeFile(string url, CancellationToken cancelToken, IEnumerable<KeyValuePair<string, string>> headers)
+        public async Task<DownloadData> DownloadWholeFile(string url, CancellationToken cancelToken, IEnumerable<KeyValuePair<string, string>> headers = null)
         {
             var downloadData = new DownloadData();
 

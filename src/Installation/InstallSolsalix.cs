@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using seltevan.Communication;
 using seltevan.Helpers;
+using seltevan.ViewModel;
 using seltevan.Wrappers;
 using DrabeRia.Libs;
 using DrabeRia.SELTANIACommon;

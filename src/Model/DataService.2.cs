@@ -269,12 +269,6 @@ namespace seltevan.Model
     
     }
 
-    public class HelpTopicLink
-    {
-        public string Name { get; set; }
-        public string Url { get; set; }
-    }
-
     public class FaqTopics
     {
         public string Name { get; set; }

@@ -1,5 +1,4 @@
 using seltevan.Properties;
-using seltevan.View;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -13,7 +13,7 @@ namespace seltevan.Model
         /// <param name="email">User email id</param>
         /// <param name="ticketId">Ticket Id</param>
         /// <param name="callback">callback to invoke when we receive response from server or after catching exception</param>
-        public async void GetTicketList(string email, string ticketId, Action<List<JSON.TicketInfo>, TicketSearchStatus> callback)
+        public async void GetTicketList(string email, string ticketId, Action<List<DrabeRia.JSON.TicketInfo>, TicketSearchStatus> callback)
         {
             try
             {
@@ -23,7 +23,7 @@ namespace seltevan.Model
                 if (!String.IsNullOrEmpty(response))
                 {
                     var jsonUtil = new JsonUtility();
-                    var jsonResponse = jsonUtil.Deserialize<JSON.TicketResponse>(response);
+                    var jsonResponse = jsonUtil.Deserialize<DrabeRia.JSON.TicketResponse>(response);
                     if (jsonResponse.status != "OK")
                     {
                         callback(jsonResponse.tickets, TicketSearchStatus.LimitExceeded);

@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
-using seltevan.Helper;
+using seltevan.Helpers;
 
 namespace seltevan.ViewModel
 {
@@ -20,7 +20,7 @@ namespace seltevan.ViewModel
                     var newDialogVM = CommonServiceLocator.ServiceLocator.Current.GetInstance<QueryUserViewModel>();
                     newDialogVM.QueryMessage = msg.Message;
                     CurrentContent = newDialogVM;
-                    Messenger.Default.Send(new ShowChildWindowMessage());
+                    Messenger.Default.Send(new ShowDialogMessage());
                 });
 
             // Unlike the dialog handler, this does not send ShowChildWindowMessage, so the

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using seltevan.Helpers;
 
 namespace seltevan.ViewModel
 {
@@ -49,7 +50,7 @@ namespace seltevan.ViewModel
         }
     }
 
-    public class DialogService : Helper.IMessageService
+    public class DialogService : Helper.IMessageService, IDialogService
     {
         /// <summary>
         /// The constructor appends the file version. The result is used as the title whenever a

@@ -1,7 +1,6 @@
 using System;
 using GalaSoft.MvvmLight;
 using seltevan.Helpers;
-using seltevan.Helpers.Ticket;
 using seltevan.Model;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;

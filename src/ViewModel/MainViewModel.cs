@@ -58,6 +58,7 @@ namespace seltevan.ViewModel
             // Registration keeps this instance subscribed to lock messages; nothing in this class
             // unregisters it.
             Messenger.Default.Register<LockUIMessage>(this, HandleLogCollectionMessage);
+            Messenger.Default.Register<RepairPageMessage>(this, HandleRepairPageMessage);
 
             _existingTicketsVisibility = Visibility.Collapsed;
         }
@@ -128,8 +129,7 @@ namespace seltevan.ViewModel
         }
 
         /// <summary>
-        /// Shows either the repair button or the getting-started button, never both. This handler
-        /// is not registered in the constructor.
+        /// Shows either the repair button or the getting-started button, never both.
         /// </summary>
         private void HandleRepairPageMessage(RepairPageMessage message)
         {

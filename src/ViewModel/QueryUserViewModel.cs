@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using seltevan.Helper;
+using seltevan.Helpers;
 
 namespace seltevan.ViewModel
 {
@@ -67,7 +67,7 @@ namespace seltevan.ViewModel
                         tcs.SetResult(false);
                         // Only No sends the close message; Yes relies on the waiting code to close
                         // the window.
-                        Messenger.Default.Send<CloseChildWindowMessageMessage>(new CloseChildWindowMessageMessage());
+                        Messenger.Default.Send<CloseDialogMessage>(new CloseDialogMessage());
                     }));
             }
         }

@@ -30,8 +30,8 @@ namespace seltevan.ViewModel
         private IDialogService _dialogService;
 
         /// <summary>
-        /// Set only in OnNavigatedTo from a RepairContext parameter; the repair paths dereference
-        /// it, so reaching them before such a navigation throws.
+        /// Set in OnNavigatedTo from a RepairContext parameter, or for both products by the silent
+        /// start.
         /// </summary>
         private RepairContext _repairContext;
 
@@ -283,6 +283,8 @@ namespace seltevan.ViewModel
                 // check-and-navigate path runs with no dialogs on exit.
                 _enableRepairCommand = false;
                 RepairCommand.RaiseCanExecuteChanged();
+                // No reason page came first, so the unattended repair covers both products.
+                _repairContext = new RepairContext { RepairSolsalix = true, RepairPrivacy = true };
 
                 Task.Factory.StartNew(() => {
                     StartRepair(true);

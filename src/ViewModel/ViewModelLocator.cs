@@ -75,7 +75,6 @@ namespace seltevan.ViewModel
             SimpleIoc.Default.Register<AboutViewModel>();            
             SimpleIoc.Default.Register<RepairReasonViewModel>();            
             SimpleIoc.Default.Register<RepairReasonMoreViewModel>();            
-            SimpleIoc.Default.Register<RepairStartViewModel>();
             SimpleIoc.Default.Register<RepairProgressViewModel>();
             SimpleIoc.Default.Register<RepairFinishedViewModel>();
             SimpleIoc.Default.Register<SystemRepairProgressViewModel>();            
@@ -214,11 +213,11 @@ namespace seltevan.ViewModel
             }
         }
 
-        public RepairStartViewModel RepairStart
+        public RepairReasonMoreViewModel RepairStart
         {
             get
             {
-                return ServiceLocator.Current.GetInstance<RepairStartViewModel>();
+                return ServiceLocator.Current.GetInstance<RepairReasonMoreViewModel>();
             }
         }
 

@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight.Command;
-using seltevan.Helper;
+using seltevan.Helpers;
+using seltevan.Model;
 using DrabeRia.JSON;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -13,7 +14,7 @@ namespace seltevan.ViewModel
     /// Looks up support tickets by e-mail and case number and passes the selected ticket on to log
     /// upload.
     /// </summary>
-    class QueryViewModel : NavigableViewModel, IDataErrorInfo
+    public class SearchTicketViewModel : NavigableViewModel, IDataErrorInfo
     {
         public const string EmailPropertyName = "Email";
         public const string TicketIdPropertyName = "TicketId";
@@ -21,11 +22,11 @@ namespace seltevan.ViewModel
         public const string IsBusyPropertyName = "IsBusy";
         public const string BusyTextPropertyName = "BusyText";
 
-        private readonly IMessageService _dialogService;
+        private readonly IDialogService _dialogService;
+        private readonly IMultiLevelNavigationService _navigationService;
         private readonly ISearchTicket _searchTicketService;
         private readonly ITelemetryService _telemetryService;
         public ObservableCollection<TicketInfo> TicketList { get; set; }
-        EmailValidation util = new EmailValidation();
         private string _email = string.Empty;
         private string _ticketId = string.Empty;
         private bool bEmailOk;
@@ -34,7 +35,7 @@ namespace seltevan.ViewModel
         private bool _isBusy;
         private string _busyText;
 
-        public QueryViewModel(IMessageService dialogService, ISearchTicket searchTicketService, ITelemetryService telemetryService)
+        public SearchTicketViewModel(IDialogService dialogService, ISearchTicket searchTicketService, ITelemetryService telemetryService, IMultiLevelNavigationService navigationService)
         {
             // Prefills the fields from the last successful search saved in ConfigData.
             _ticketId = ConfigData.TicketId;
@@ -48,13 +49,14 @@ namespace seltevan.ViewModel
             _dialogService = dialogService;
             _searchTicketService = searchTicketService;
             _telemetryService = telemetryService;
+            _navigationService = navigationService;
         }
 
         public override void OnNavigatedTo(object parameter = null)
         {
         }
 
-        public override void OnNavigatingTo(object parameter = null)
+        public override void OnNavigatingFrom(object parameter = null)
         {
         }
 
@@ -189,7 +191,7 @@ namespace seltevan.ViewModel
 
                 switch (status)
                 {
-                    case SEARCH_STATUS.FAILURE:
+                    case TicketSearchStatus.Failure:
                         // Passing null as the button text leaves the dialog to use its own
                         // default.
                         await _dialogService.ShowError("Couldn't find a ticket using the information provided, please verify the information and try again.", "Invalid information", null, () =>
@@ -197,7 +199,7 @@ namespace seltevan.ViewModel
                             _telemetryService.SendUserActionStream("Ok", "Query ticket page", OBJECT_TYPE.ERROR);
                         });
                         break;
-                    case SEARCH_STATUS.NETWORK_DOWN:
+                    case TicketSearchStatus.NetworkDown:
                         await _dialogService.ShowError("We were unable to find a ticket due to a network problem.\n\nIf the issue persists, click the Previous button and use Advanced Options or contact Draberia Support for further assistance.", "Network Problem", null, () =>
                         {
                             _telemetryService.SendUserActionStream("Ok", "Query ticket page", OBJECT_TYPE.NETWORK_CONNECTION_DOWN);
@@ -236,8 +238,8 @@ namespace seltevan.ViewModel
             // Only reached when CanExecuteNextCommand saw a selected ticket; a direct call with no
             // selection throws.
             ConfigData.TicketId = _selectedTicket.ticket_id;
-            // The caller name is passed so the upload page knows where it came from.
-            CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<UploadLogViewModel>("QueryViewModel");
+            // The options tell the log collection page to upload and where to go afterwards.
+            _navigationService.NavigateTo(ExistingTicketsPage.LogCollection, new LogCollectionOptions { NextPage = ExistingTicketsPage.Finished, UploadLogs = true });
 
         }
 
@@ -262,7 +264,7 @@ namespace seltevan.ViewModel
                     {
                         _telemetryService.SendUserActionStream("Previous", "Query ticket page", OBJECT_TYPE.BUTTON);
 
-                        CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<HomeViewModel>();
+                        _navigationService.NavigateTo(GetStartedPage.Land);
                     }));
             }
         }
@@ -278,7 +280,7 @@ namespace seltevan.ViewModel
                     () =>
                     {
                         _telemetryService.SendUserActionStream("Get Help", "Query ticket page", OBJECT_TYPE.BUTTON);
-                        CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<FaqViewModel>();
+                        _navigationService.NavigateTo(GetStartedPage.GetHelp);
                     }));
             }
         }
@@ -296,7 +298,7 @@ namespace seltevan.ViewModel
                     // Assigning the trimmed value raises a change notification, which can trigger
                     // validation again; with nothing left to trim, the setter returns early.
                     Email = Email.Trim();
-                    if (!util.IsValidEmail(Email))
+                    if (!EmailValidation.IsValidEmail(Email))
                     {
                         bEmailOk = false;
                         return "Please enter a valid email";

@@ -1,12 +1,12 @@
-namespace seltevan.Design
+namespace seltevan.DesignTime
 {
     /// <summary>
-    /// Design-time source for Helper.ISearchTicket. It ignores the email and ticket id and always
+    /// Design-time source for Model.ISearchTicket. It ignores the email and ticket id and always
     /// returns the same fixed list.
     /// </summary>
-    public class FakeSearchTicketService : Helper.ISearchTicket
+    public class DesignSearchTicketService : Model.ISearchTicket
     {
-        public void GetTicketList(string email, string ticketId, System.Action<System.Collections.Generic.List<DrabeRia.JSON.TicketInfo>, Helper.SEARCH_STATUS> callback)
+        public void GetTicketList(string email, string ticketId, System.Action<System.Collections.Generic.List<DrabeRia.JSON.TicketInfo>, Model.TicketSearchStatus> callback)
         {
             System.Collections.Generic.List<DrabeRia.JSON.TicketInfo> tickets = new System.Collections.Generic.List<DrabeRia.JSON.TicketInfo>()
             {
@@ -18,7 +18,7 @@ namespace seltevan.Design
             };
             // The callback runs synchronously, before GetTicketList returns, and always reports
             // SUCCESS.
-            callback(tickets, Helper.SEARCH_STATUS.SUCCESS);
+            callback(tickets, Model.TicketSearchStatus.Success);
         }
     }
 }

@@ -3,11 +3,11 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Threading;
 using GalaSoft.MvvmLight.Messaging;
 using System.Windows;
-using seltevan.ViewModel;
+using seltevan.ViewModel.Dialogs;
 
 using CommonServiceLocator;
 
-namespace seltevan.Helper
+namespace seltevan.Helpers
 {
     /// <summary>
     /// Helper class to show seamless / progress dialog UI
@@ -35,7 +35,7 @@ namespace seltevan.Helper
         {
             // The view model is resolved on the calling thread, and only the increment runs on the
             // UI thread.
-            var locator = ServiceLocator.Current.GetInstance<ProgressBarViewModel>();
+            var locator = ServiceLocator.Current.GetInstance<ProgressDialogViewModel>();
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 
@@ -58,8 +58,8 @@ namespace seltevan.Helper
             // user answers; doing that on the UI thread would freeze the dialog it waits for.
             Task dialog = Task.Factory.StartNew(() =>
             {
-                //Query UserViewModel singleton
-                var locator = ServiceLocator.Current.GetInstance<QueryUserViewModel>();
+                //Prompt dialog view model singleton
+                var locator = ServiceLocator.Current.GetInstance<PromptDialogViewModel>();
 
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -83,7 +83,7 @@ namespace seltevan.Helper
         {
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
-                Messenger.Default.Send<CloseChildWindowMessageMessage>(new CloseChildWindowMessageMessage());
+                Messenger.Default.Send<CloseDialogMessage>(new CloseDialogMessage());
             });
         }
     }

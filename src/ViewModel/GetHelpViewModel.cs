@@ -4,11 +4,10 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using seltevan.Helper;
+using seltevan.Helpers;
 using seltevan.Model;
 using DrabeRia.Libs;
 using DrabeRia.JSON;
-using Microsoft.Runtime.CompilerServices;
 
 namespace seltevan.ViewModel
 {
@@ -16,78 +15,68 @@ namespace seltevan.ViewModel
     /// Self-help page: the user picks an issue type and gets a list of article links for it, or
     /// moves on to opening a ticket.
     /// </summary>
-    public class FaqViewModel : NavigableViewModel
+    public class GetHelpViewModel : NavigableViewModel
     {
-        public readonly IMessageService dialogService;
+        public readonly IDialogService dialogService;
         private readonly ITelemetryService _telemetryService;
         private readonly IDataService _dataService;
+        private readonly IProgressService _progressService;
+        private readonly IMultiLevelNavigationService _navigationService;
 
-        public FaqViewModel(IMessageService dialogService, ITelemetryService telemetryService, IDataService dataService)
+        public GetHelpViewModel(IDialogService dialogService, ITelemetryService telemetryService, IDataService dataService, IProgressService progressService, IMultiLevelNavigationService navigationService)
         {
-            // Each topic's Value is carried along when FaqList is passed to SubmitViewModel;
+            // The topics are the data service's list, the same instances the ticket page uses;
             // FaqList[0] is the default selection when no topic is passed in.
-            FaqList = new ObservableCollection<FaqTopics>();
-            FaqList.Add(new FaqTopics() { Name = "Need help retrieving my license key", Id = TopicID.LicenseKey, Value = "wf_issue_type_retrieving_my_license_key" });
-            FaqList.Add(new FaqTopics() { Name = "Need help installing or upgrading a Draberia product", Id = TopicID.InstallProduct, Value = "wf_issue_type_installing_or_upgrading" });
-            FaqList.Add(new FaqTopics() { Name = "Need help activating a Draberia product", Id = TopicID.ActivateProduct, Value = "wf_issue_type_activating" });
-            FaqList.Add(new FaqTopics() { Name = "Need help configuring a Draberia product", Id = TopicID.ConfigureProduct, Value = "wf_issue_type_help_configuring" });
-            FaqList.Add(new FaqTopics() { Name = "The \"Real-Time Protection\" feature is not behaving correctly or as expected", Id = TopicID.RealTimeProtection, Value = "wf_issue_type_the__real_time_protection" });
-            FaqList.Add(new FaqTopics() { Name = "Need help removing a malware infection", Id = TopicID.RemoveInfection, Value = "wf_issue_type_need_help_removing_malware_infection" });
-            FaqList.Add(new FaqTopics() { Name = "Draberia is blocking a website I need to access", Id = TopicID.WebsiteBlock, Value = "wf_issue_type_blocking_a_website" });
-            FaqList.Add(new FaqTopics() { Name = "I have a question about a blocked exploit", Id = TopicID.BlockedExploit, Value = "wf_issue_type_question_about_a_blocked_exploit" });
-            FaqList.Add(new FaqTopics() { Name = "I have a question about the My Account portal", Id = TopicID.AccountPortal, Value = "wf_issue_type_question_about_the_my_account_portal" });
-            FaqList.Add(new FaqTopics() { Name = "I have a billing related question or issue", Id = TopicID.BillingIssue, Value = "wf_issue_type_billing_related_question" });
-            FaqList.Add(new FaqTopics() { Name = "Any other type of question or request", Id = TopicID.OtherIssue, Value = "wf_issue_type_any_other_type_of_question_or_request" });
-
+            dataService.GetHelpTopics((list, ex) => FaqList = list);
             HelpTopicList = new ObservableCollection<HelpTopicLink>();
 
             _message = "Please select your issue below and click the link that best describes your problem. ";
             _question = "Not seeing what you are looking for, click New Ticket to contact Draberia Support.";
 
             // A link whose Url is "CreateTicket" sends this notification from
-            // HandleOnLinkSelected, which ends up here and goes to the ticket page with the topic
-            // list.
+            // HandleOnLinkSelected, which ends up here and goes to the ticket page with the selected
+            // topic.
             Messenger.Default.Register<NotificationMessageAction<object>>(this, m =>
                 {
                     if (m.Notification == "CreateTicket")
                     {
-                        CommonServiceLocator.ServiceLocator.Current.
-                            GetInstance<ViewModelFirstNavigationService>().
-                            NavigateTo<SubmitViewModel>(FaqList);
+                        _navigationService.NavigateTo(GetStartedPage.NewTicket, SelectedTopic);
                     }
                 });
 
             this.dialogService = dialogService;
             this._telemetryService = telemetryService;
             _dataService = dataService;
+            _progressService = progressService;
+            _navigationService = navigationService;
             // Runs in the background from the constructor, so the reinstall prompt can appear
             // while the page is already showing.
             QueryInstalledMB3Versions();
         }
 
         /// <summary>
-        /// A FaqTopics parameter preselects that topic; otherwise the first topic is used. This
+        /// A HelpTopic parameter preselects that topic; otherwise the first topic is used. This
         /// always leaves SelectedTopic non-null before the link list is rebuilt.
         /// </summary>
         public override void OnNavigatedTo(object parameter = null)
         {
 
-              FaqTopics faqTopics = parameter as FaqTopics;
+              HelpTopic faqTopics = parameter as HelpTopic;
               // Assigns the field directly, so no SelectedTopic change notification is raised
               // before the list is rebuilt.
-              if (faqTopics == null) _selectedTopic = FaqList[0] as FaqTopics;
+              if (faqTopics == null) _selectedTopic = FaqList[0];
               else _selectedTopic = faqTopics;
 
               HandleOnSelectionChange();
 
         }
 
-        public override void OnNavigatingTo(object parameter = null)
+        public override void OnNavigatingFrom(object parameter = null)
         {
            
         }
 
-        public ObservableCollection<FaqTopics> FaqList
+        public ObservableCollection<HelpTopic> FaqList
         {
             get;
             set;
@@ -116,8 +105,8 @@ namespace seltevan.ViewModel
         }
 
         public const string SelectedTopicPropertyName = "SelectedTopic";
-        private FaqTopics _selectedTopic;
-        public FaqTopics SelectedTopic
+        private HelpTopic _selectedTopic;
+        public HelpTopic SelectedTopic
         {
             get { return _selectedTopic; }
             set
@@ -484,15 +473,11 @@ namespace seltevan.ViewModel
                         // go back to the home page instead of the query page.
                         if (osVersion.Major == 5)
                         {
-                            CommonServiceLocator.ServiceLocator.Current.
-                                GetInstance<ViewModelFirstNavigationService>().
-                                NavigateTo<HomeViewModel>();
+                            _navigationService.NavigateTo(GetStartedPage.Land);
                         }
                         else
                         {
-                            CommonServiceLocator.ServiceLocator.Current.
-                                GetInstance<ViewModelFirstNavigationService>().
-                                NavigateTo<QueryViewModel>();
+                            _navigationService.NavigateTo(ExistingTicketsPage.Search);
                         }
                         
                     }));
@@ -509,19 +494,14 @@ namespace seltevan.ViewModel
                     _telemetryService.SendUserActionStream("New Ticket", "Self-serve page", OBJECT_TYPE.Button);
                     var osVersion = System.Environment.OSVersion.Version;
                     // On OS major version 5, the ticket form is skipped and the user goes straight
-                    // to uploading logs. The page name is passed so that page knows where it came
-                    // from.
+                    // to collecting logs. The options say where that page goes afterwards.
                     if (osVersion.Major == 5)
                     {
-                        CommonServiceLocator.ServiceLocator.Current.
-                            GetInstance<ViewModelFirstNavigationService>().
-                            NavigateTo<UploadLogViewModel>("FaqViewModel");
+                        _navigationService.NavigateTo(GetStartedPage.LogCollection, new LogCollectionOptions { NextPage = GetStartedPage.Finished, UploadLogs = false });
                     }
                     else
                     {
-                        CommonServiceLocator.ServiceLocator.Current.
-                            GetInstance<ViewModelFirstNavigationService>().
-                            NavigateTo<SubmitViewModel>(FaqList);
+                        _navigationService.NavigateTo(GetStartedPage.NewTicket, SelectedTopic);
                     }
 
                 }));
@@ -572,7 +552,7 @@ namespace seltevan.ViewModel
                             (installerVersion.CompareTo(ConfigData.LatestMB3Installer) < 0 ||
                              controllerVersion.CompareTo(ConfigData.LatestMB3Controller) < 0))
                         {
-                            using (var reinstallVersionDialog = new ReinstallDialog(this))
+                            using (var reinstallVersionDialog = new ReinstallDialog(_dataService, dialogService, _progressService, _telemetryService))
                             {
                                 await reinstallVersionDialog.ShowDownloadPrompt();
                             }

@@ -1,16 +1,15 @@
 using GalaSoft.MvvmLight.Messaging;
-using seltevan.ViewModel;
 
-namespace seltevan.Helper
+namespace seltevan.Helpers
 {
     #region ViewModel to View Messages
 
     /// <summary>
     /// Empty marker messages; the type alone tells the view which child-window action to take.
     /// </summary>
-    public class ShowChildWindowMessage : MessageBase {}
-    public class HideChildWindowMessage : MessageBase { }
-    public class CloseChildWindowMessageMessage : MessageBase { }
+    public class ShowDialogMessage : MessageBase {}
+    public class HideDialogMessage : MessageBase { }
+    public class CloseDialogMessage : MessageBase { }
 
     #endregion
 

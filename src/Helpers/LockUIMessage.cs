@@ -1,0 +1,9 @@
+using GalaSoft.MvvmLight.Messaging;
+
+namespace seltevan.Helpers
+{
+    public class LockUIMessage : MessageBase
+    {
+        public bool Locked { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace seltevan.Wrappers
+{
+    public interface IStreamWriterFactory
+    {
+        IStreamWriter CreateInstance(string fileName, bool append = false);
+    }
+}
