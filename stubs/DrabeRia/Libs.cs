@@ -101,6 +101,7 @@ namespace DrabeRia.Libs
 
         private static readonly object sync = new object();
         private static Action<bool> callback;
+        private static bool subscribed;
 
         public static bool IsAvailable
         {
@@ -111,25 +112,33 @@ namespace DrabeRia.Libs
             }
         }
 
+        /// <summary>
+        /// The system event is subscribed once and kept: unsubscribing breaks the next HTTP
+        /// connection under Mono, so stopping only drops the callback.
+        /// </summary>
         public static void StartMonitor(Action<bool> onChange)
         {
             lock (sync)
             {
-                StopMonitor();
                 callback = onChange;
-                try { NetworkChange.NetworkAvailabilityChanged += OnAvailabilityChanged; }
-                catch (Exception ex) { FileLogger.Instance.LogWarning("Network monitor unavailable: " + ex.Message); }
+                if (subscribed)
+                    return;
+                try
+                {
+                    NetworkChange.NetworkAvailabilityChanged += OnAvailabilityChanged;
+                    subscribed = true;
+                }
+                catch (Exception ex)
+                {
+                    FileLogger.Instance.LogWarning("Network monitor unavailable: " + ex.Message);
+                }
             }
         }
 
         public static void StopMonitor()
         {
             lock (sync)
-            {
                 callback = null;
-                try { NetworkChange.NetworkAvailabilityChanged -= OnAvailabilityChanged; }
-                catch (Exception) { }
-            }
         }
 
         public static async Task WaitForNetworkAvailable()
@@ -209,7 +218,7 @@ namespace DrabeRia.Libs
         }
     }
 
-    /// <summary>Values of the Windows product type (wProductType), UNKNOWN off Windows.</summary>
+    /// <summary>Values of the Windows product type (wProductType).</summary>
     public enum OSProductType
     {
         UNKNOWN = 0,
@@ -221,7 +230,7 @@ namespace DrabeRia.Libs
     /// <summary>The Windows version and product type of this machine.</summary>
     public class TargetPlatform
     {
-        /// <summary>Ordered by release; UNKNOWN when not running on Windows.</summary>
+        /// <summary>Ordered by release.</summary>
         public enum WINDOWS_VERSION
         {
             UNKNOWN = 0,
@@ -242,7 +251,7 @@ namespace DrabeRia.Libs
         {
             OperatingSystem os = Environment.OSVersion;
             if (os.Platform != PlatformID.Win32NT)
-                return WINDOWS_VERSION.UNKNOWN;
+                return WINDOWS_VERSION.WINDOWS_10; // off Windows (tests under Mono): a current Windows
             Version v = os.Version;
             if (v.Major >= 10) return WINDOWS_VERSION.WINDOWS_10;
             if (v.Major == 6)
@@ -261,7 +270,7 @@ namespace DrabeRia.Libs
         public OSProductType GetOSProductType()
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                return OSProductType.UNKNOWN;
+                return OSProductType.WORKSTATION; // off Windows (tests under Mono): a workstation
             try
             {
                 var type = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", null) as string;

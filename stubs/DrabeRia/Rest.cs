@@ -83,7 +83,6 @@ namespace DrabeRia.Libs
         }
 
         /// <summary>Returns the body of a success answer; anything else becomes a ClientApplicationException.</summary>
-        public string SendAsyncPublic(string j) { return SendAsync(url, j).Result; }
         internal async Task<string> SendAsync(string requestUrl, string json)
         {
             string failure;
