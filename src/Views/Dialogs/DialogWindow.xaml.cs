@@ -1,13 +1,13 @@
 using System.Windows;
 
-namespace seltevan.Views
+namespace seltevan.Views.Dialogs
 {
     /// <summary>
-    /// Interaction logic for ChildWindowView.xaml
+    /// Interaction logic for DialogWindow.xaml
     /// </summary>
-    public partial class ChildWindowView : Window
+    public partial class DialogWindow : Window
     {
-        public ChildWindowView(Window owner)
+        public DialogWindow(Window owner)
         {
             InitializeComponent();
             // Setting Owner keeps this window above its owner and closes it together with the
