@@ -3,7 +3,7 @@ namespace seltevan.ViewModel
     using seltevan.Helpers;
     using seltevan.Model;
     using GalaSoft.MvvmLight;
-    using GalaSoft.MvvmLight.Command;
+    using GalaSoft.MvvmLight.CommandWpf;
     using DrabeRia.Libs;
     using System.Windows;
 

@@ -359,7 +359,7 @@ namespace seltevan.ViewModel
                 }
                 else
                 {
-                    _nextPage = ExistingTicketsPage.LogCollection;
+                    _nextPage = ExistingTicketsPage.Finished;
                     existing = true;
                 }
                 _navigationService.NavigateTo(_nextPage, new TicketFinishedOptions() {ExistingTicket = existing, TicketStatus = ticketStatus});

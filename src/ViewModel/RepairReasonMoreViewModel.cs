@@ -269,8 +269,8 @@ namespace seltevan.ViewModel
 
         private void ExecuteBackCommand()
         {
-            // Going back returns to the reason picker; the current context is not passed along.
-            _navigationService.NavigateTo(MainViewPage.Repair, RepairPage.Reason);
+            // Going back returns to the reason picker with the chosen products and no reason yet.
+            _navigationService.NavigateTo(RepairPage.Reason, new RepairContext { RepairSolsalix = _repairContext.RepairSolsalix, RepairPrivacy = _repairContext.RepairPrivacy });
         }
         #endregion
 

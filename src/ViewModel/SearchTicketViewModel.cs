@@ -1,4 +1,4 @@
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using seltevan.Helpers;
 using seltevan.Model;
 using DrabeRia.JSON;

@@ -179,10 +179,17 @@ namespace seltevan.ViewModel
 
                 return result;
             });
-            // If the task is cancelled this await throws; the catch in ExecuteCancelCommand does
-            // not cover this method, so the exception leaves this async void handler unobserved by
-            // it.
-            this.FinishSystemRepair(await this._repairTask);
+            // A cancelled task throws here; ExecuteCancelCommand finishes that run.
+            bool reboot;
+            try
+            {
+                reboot = await this._repairTask;
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            this.FinishSystemRepair(reboot);
         }
 
         private void OnStepStateChanged(object sender, SystemRepairStepStateChangedArgs args)
