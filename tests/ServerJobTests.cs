@@ -162,7 +162,7 @@ namespace seltevan.Tests
             double before = (double)ProgressDialog("CurrentProgress");
             int closed = 0;
             var token = new object();
-            Messenger.Default.Register<CloseDialogMessage>(token, m => closed++);
+            Messenger.Default.Register<CloseDialogMessage>(token, m => closed++, true);
             bool result = false;
             string error = null;
             try
