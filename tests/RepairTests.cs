@@ -194,6 +194,26 @@ namespace seltevan.Tests
         }
 
         [Fact]
+        public void ProductPageRepairNeedsATickedProduct()
+        {
+            using (var home = new TempHome())
+            {
+                var vm = Get<RepairProductViewModel>();
+                Products(home, Protection, Vpn);
+                Nav.NavigateTo(MainViewPage.Repair, RepairPage.Product);
+                Assert.False(vm.ExecuteNavigateRepair.CanExecute(null));
+
+                var raised = 0;
+                EventHandler count = (s, e) => raised++;
+                vm.ExecuteNavigateRepair.CanExecuteChanged += count;
+                vm.RepairDraberiaProtection = true;
+                vm.ExecuteNavigateRepair.CanExecuteChanged -= count;
+                Assert.True(vm.ExecuteNavigateRepair.CanExecute(null));
+                Assert.Equal(1, raised);
+            }
+        }
+
+        [Fact]
         public void EachReasonAddsItsTextAndReachesTheMorePage()
         {
             using (new TempHome())

@@ -23,7 +23,7 @@ namespace seltevan.ViewModel
                     Messenger.Default.Send(new ShowDialogMessage());
                 });
 
-            // Unlike the dialog handler, this does not send ShowChildWindowMessage, so the
+            // Unlike the dialog handler, this does not send ShowDialogMessage, so the
             // progress bar only shows if the child window is already open.
             Messenger.Default.Register<ShowProgressBarArgs>(this, (msg) =>
                 {

@@ -49,10 +49,9 @@ namespace seltevan.ViewModel
             _dataService = dataService;
             _progressService = progressService;
             _navigationService = navigationService;
-            // Runs in the background from the constructor, so the reinstall prompt can appear
-            // while the page is already showing.
-            QueryInstalledMB3Versions();
         }
+
+        private bool _versionsQueried;
 
         /// <summary>
         /// A HelpTopic parameter preselects that topic; otherwise the first topic is used. This
@@ -60,6 +59,13 @@ namespace seltevan.ViewModel
         /// </summary>
         public override void OnNavigatedTo(object parameter = null)
         {
+              // Runs in the background on the first visit only, so the reinstall prompt appears
+              // while the page is already showing and the dialog window is listening.
+              if (!_versionsQueried)
+              {
+                  _versionsQueried = true;
+                  QueryInstalledMB3Versions();
+              }
 
               HelpTopic faqTopics = parameter as HelpTopic;
               // Assigns the field directly, so no SelectedTopic change notification is raised

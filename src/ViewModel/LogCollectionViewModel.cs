@@ -346,8 +346,8 @@ namespace seltevan.ViewModel
             }
             else
             {
-                // Uploads from outside both ticket flows are treated as existing-ticket log
-                // collection.
+                // Uploads from outside both ticket flows end on the existing-ticket finished
+                // page.
                 bool existing = false;
                 if (_nextPage is GetStartedPage)
                 {

@@ -98,6 +98,7 @@ namespace seltevan.ViewModel
             set
             {
                 Set(() => RepairDraberiaPrivacy, ref _repairDraberiaPrivacy, value);
+                ExecuteNavigateRepair.RaiseCanExecuteChanged();
             }
         }
         
@@ -111,6 +112,7 @@ namespace seltevan.ViewModel
             set
             {
                 Set(() => RepairDraberiaProtection, ref _repairDraberiaProtection, value);
+                ExecuteNavigateRepair.RaiseCanExecuteChanged();
             }
         }
         
@@ -131,7 +133,7 @@ namespace seltevan.ViewModel
             _navigationService = navigationService;
             _dataService = dataService;
 
-            ExecuteNavigateRepair = new RelayCommand(NavigateRepair);
+            ExecuteNavigateRepair = new RelayCommand(NavigateRepair, () => RepairDraberiaProtection || RepairDraberiaPrivacy);
         }
         #endregion // Constructors
         

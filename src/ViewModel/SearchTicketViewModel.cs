@@ -1,4 +1,5 @@
 using GalaSoft.MvvmLight.CommandWpf;
+using GalaSoft.MvvmLight.Messaging;
 using seltevan.Helpers;
 using seltevan.Model;
 using DrabeRia.JSON;
@@ -238,6 +239,7 @@ namespace seltevan.ViewModel
             // Only reached when CanExecuteNextCommand saw a selected ticket; a direct call with no
             // selection throws.
             ConfigData.TicketId = _selectedTicket.ticket_id;
+            Messenger.Default.Send(new LockUIMessage { Locked = true });
             // The options tell the log collection page to upload and where to go afterwards.
             _navigationService.NavigateTo(ExistingTicketsPage.LogCollection, new LogCollectionOptions { NextPage = ExistingTicketsPage.Finished, UploadLogs = true });
 

@@ -55,6 +55,7 @@ namespace Xceed.Wpf.Toolkit
             var template = new ControlTemplate(typeof(BusyIndicator)) { VisualTree = root };
             template.Seal();
             TemplateProperty.OverrideMetadata(typeof(BusyIndicator), new FrameworkPropertyMetadata(template));
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(BusyIndicator), new FrameworkPropertyMetadata(typeof(BusyIndicator)));
         }
     }
 }
