@@ -69,7 +69,7 @@ namespace seltevan.Tests
                 Assert.Equal(LogCollectionStatus.Success, GatherAndUpload());
                 var upload = server.Uploads.Single();
                 Assert.Equal(selected, upload.TicketId);
-                Assert.Equal("mbst-grab-results.zip", upload.FileName);
+                Assert.Equal("seltania-grab-results.zip", upload.FileName);
                 Assert.True(upload.Size > 0);
 
                 Assert.Equal(LogCollectionStatus.UploadExceeded, GatherAndUpload());

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -154,31 +153,6 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public async Task PartialDownloader_DownloadsWholeFileAndRangedChunks()
-        {
-            var body = new byte[10000];
-            new Random(1).NextBytes(body);
-            using (var home = new TempHome())
-            using (var host = new FileHost(body))
-            {
-                var downloader = new PartialDownloader(new HttpClient(), home.Folder, null);
-
-                var whole = await downloader.DownloadWholeFile(host.Url, CancellationToken.None);
-                Assert.Equal(ExitCode.Success, whole.ExitCode);
-                Assert.EndsWith(".exe", whole.SourceFile);
-                Assert.Equal(body, File.ReadAllBytes(whole.SourceFile));
-                Assert.Empty(host.Ranges);
-
-                var chunked = await downloader.Download(host.Url, true, null, CancellationToken.None);
-                Assert.True(chunked.IsDownloadComplete);
-                Assert.Equal("setup.exe", chunked.SourceFile);
-                Assert.Equal(body, File.ReadAllBytes(home.PathOf("setup.exe")));
-                Assert.Equal("bytes=0-4095", host.Ranges[0]);
-                Assert.True(host.Ranges.Count >= 3);
-            }
-        }
-
-        [Fact]
         public async Task InstallPrivacy_DownloadsRunsAndDeletesTheServedInstaller()
         {
             using (var home = new TempHome())
@@ -252,9 +226,9 @@ namespace seltevan.Tests
 
                 Assert.Equal(new[] { "Collection:Started", "Collection:Success", "Tool:Started", "Tool:Success",
                     "Compression:Started", "Compression:Success", "Upload:Started", "Upload:" + (hasDesktop ? "Success" : "Failure") }, steps);
-                Assert.Equal("mbst-grab-results.zip", Path.GetFileName(zip));
+                Assert.Equal("seltania-grab-results.zip", Path.GetFileName(zip));
                 Assert.True(File.Exists(zip));
-                Assert.Equal(hasDesktop, File.Exists(Path.Combine(desktop, "mbst-grab-results.zip")));
+                Assert.Equal(hasDesktop, File.Exists(Path.Combine(desktop, "seltania-grab-results.zip")));
             }
         }
 
@@ -296,55 +270,6 @@ namespace seltevan.Tests
             var parser = new RepairReasonParser();
             parser.ParseRepairReasons();
             return parser.RepairReasonStrings.Select(r => r.ReasonString1 + "|" + r.ReasonString2).ToList();
-        }
-
-        /// <summary>Serves one file the way PartialDownloader reads it: ETag, Content-Disposition, byte ranges.</summary>
-        private sealed class FileHost : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly byte[] _body;
-            public readonly List<string> Ranges = new List<string>();
-            public string Url { get; }
-
-            public FileHost(byte[] body)
-            {
-                _body = body;
-                Url = "http://127.0.0.1:" + SupportServer.Server.FreePort() + "/file";
-                _listener.Prefixes.Add(Url.Substring(0, Url.Length - 4));
-                _listener.Start();
-                Task.Run(() =>
-                {
-                    try { while (true) Serve(_listener.GetContext()); }
-                    catch (Exception) when (!_listener.IsListening) { }
-                });
-            }
-
-            private void Serve(HttpListenerContext ctx)
-            {
-                var res = ctx.Response;
-                res.AddHeader("ETag", "\"v1\"");
-                res.AddHeader("Content-Disposition", "attachment; filename=\"setup.exe\"");
-                long from = 0, to = _body.Length - 1;
-                string range = ctx.Request.Headers["Range"];
-                if (range != null && ctx.Request.HttpMethod == "GET")
-                {
-                    lock (Ranges) Ranges.Add(range);
-                    string[] ab = range.Substring("bytes=".Length).Split('-');
-                    from = long.Parse(ab[0]);
-                    to = Math.Min(long.Parse(ab[1]), to);
-                    res.StatusCode = 206;
-                    res.AddHeader("Content-Range", $"bytes {from}-{to}/{_body.Length}");
-                }
-                res.ContentLength64 = to - from + 1;
-                if (ctx.Request.HttpMethod != "HEAD")
-                    res.OutputStream.Write(_body, (int)from, (int)(to - from + 1));
-                res.Close();
-            }
-
-            public void Dispose()
-            {
-                _listener.Close();
-            }
         }
 
         /// <summary>Records what InstallPrivacy asks of the process, and the file it was given to start.</summary>

@@ -34,15 +34,5 @@ namespace seltevan.Wrappers
         {
             get { return this.StreamWriterInstance.BaseStream; }
         }
-
-        /// <summary>
-        /// Closes the inner StreamWriter, so the file is flushed and can be opened again.
-        /// </summary>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                this.StreamWriterInstance?.Dispose();
-            base.Dispose(disposing);
-        }
     }
 }

@@ -197,7 +197,6 @@ namespace DrabeRia.Libs
     {
         /// <summary>The number of DownloadProgress steps that fill the bar.</summary>
         public int Range { get; set; }
-        public int Progress { get; set; }
     }
 
     public class PostRebootEventArgs : EventArgs
@@ -376,11 +375,8 @@ namespace DrabeRia.Libs
                             output.Write(buffer, 0, read);
                             received += read;
                             int percent = length > 0 ? (int)Math.Min(ProgressSteps, received * ProgressSteps / length) : 0;
-                            while (shown < percent)
-                            {
-                                var step = new ProgressEventArgs { Range = ProgressSteps, Progress = ++shown };
-                                Notify(c => c.DownloadProgress(step));
-                            }
+                            for (; shown < percent; shown++)
+                                Notify(c => c.DownloadProgress(new ProgressEventArgs { Range = ProgressSteps }));
                         }
                         cts.Token.ThrowIfCancellationRequested();
                     }
@@ -411,14 +407,14 @@ namespace DrabeRia.Libs
                 cts.Dispose();
             }
 
-            Notify(c => c.DownloadSuccess(new ProgressEventArgs { Range = ProgressSteps, Progress = ProgressSteps }));
+            Notify(c => c.DownloadSuccess(new ProgressEventArgs { Range = ProgressSteps }));
             // The privacy installer is only fetched for a later prompt; it is not installed here.
             if (privacy)
                 return true;
 
             bool installed = Install(target);
             if (installed)
-                Notify(c => c.InstallationSuccess(new ProgressEventArgs { Range = ProgressSteps, Progress = ProgressSteps }));
+                Notify(c => c.InstallationSuccess(new ProgressEventArgs { Range = ProgressSteps }));
             else
                 Notify(c => c.InstallationFailure(new ProgressEventArgs { Range = ProgressSteps }));
             return installed;
@@ -461,7 +457,7 @@ namespace DrabeRia.Libs
             }
         }
 
-        /// <summary>Uploads the cleanup log to the group ticket, else to the current ticket; calls back once with the outcome.</summary>
+        /// <summary>Uploads the cleanup log to the current ticket; calls back once with the outcome.</summary>
         public static void UploadLogFile(Action<CompletionEventArgs> callback)
         {
             string file = CleanLogPath;
@@ -470,7 +466,7 @@ namespace DrabeRia.Libs
                 CompletionEventArgs result;
                 try
                 {
-                    string ticket = !string.IsNullOrEmpty(ConfigData.GroupId) ? ConfigData.GroupId : ConfigData.TicketId;
+                    string ticket = ConfigData.TicketId;
                     result = string.IsNullOrEmpty(ticket)
                         ? new CompletionEventArgs { Success = false, Reason = "NoTicketInfo", FileName = file }
                         : LogUpload.Post(ticket, file, CancellationToken.None);

@@ -73,11 +73,8 @@ namespace DrabeRia.Libs
     /// <summary>The log session; CancelUpload raises the flag the log upload checks.</summary>
     public static class LogFilesMgr
     {
-        internal static volatile bool UploadCanceled;
-
         public static void Start()
         {
-            UploadCanceled = false;
             FileLogger.Instance.LogInfo("Log session started.");
         }
 
@@ -88,7 +85,6 @@ namespace DrabeRia.Libs
 
         public static void CancelUpload()
         {
-            UploadCanceled = true;
             FileLogger.Instance.LogInfo("Log upload canceled by the user.");
         }
     }

@@ -35,14 +35,14 @@ namespace DrabeRia.Libs
     /// <summary>One collector: the work runs on a background task and completes tcsTask (true, false on error, canceled with the token).</summary>
     public abstract class LogCollector : IDisposable
     {
-        internal const string GrabFileNameOnly = "mbst-grab-results.zip";
+        internal const string GrabFileNameOnly = "seltania-grab-results.zip";
+
+        private static readonly object FolderSync = new object();
+        // True while the folder holds the files of a collection that has ended (or of an earlier run).
+        private static bool _collectionEnded = true;
 
         private readonly TaskCompletionSource<bool> _tcs = new TaskCompletionSource<bool>();
         private CancellationTokenRegistration _registration;
-
-        internal LogCollector()
-        {
-        }
 
         /// <summary>The one temp folder every collector writes into.</summary>
         internal static string Folder
@@ -53,6 +53,26 @@ namespace DrabeRia.Libs
                 Directory.CreateDirectory(dir);
                 return dir;
             }
+        }
+
+        /// <summary>A collection starts with its first collector: the files of the one before it are removed.</summary>
+        internal static void StartCollection()
+        {
+            lock (FolderSync)
+            {
+                if (!_collectionEnded)
+                    return;
+                _collectionEnded = false;
+                foreach (string file in Directory.GetFiles(Folder))
+                    File.Delete(file);
+            }
+        }
+
+        /// <summary>The collection ends when its zip is made or it is canceled.</summary>
+        protected static void EndCollection()
+        {
+            lock (FolderSync)
+                _collectionEnded = true;
         }
 
         public Task<bool> tcsTask { get { return _tcs.Task; } }
@@ -80,6 +100,7 @@ namespace DrabeRia.Libs
             }
             catch (OperationCanceledException)
             {
+                EndCollection();
                 _tcs.TrySetCanceled();
             }
             catch (Exception ex)
@@ -99,6 +120,11 @@ namespace DrabeRia.Libs
 
     public class CollectMbchecklogs : LogCollector
     {
+        public CollectMbchecklogs()
+        {
+            StartCollection();
+        }
+
         protected override void Collect(string folder, CancellationToken token)
         {
             var text = new StringBuilder();
@@ -127,9 +153,6 @@ namespace DrabeRia.Libs
                 text.AppendLine($"  {p.Id,6} {p.ProcessName}");
                 p.Dispose();
             }
-            text.AppendLine("Environment:");
-            foreach (System.Collections.DictionaryEntry e in Environment.GetEnvironmentVariables())
-                text.AppendLine($"  {e.Key}={e.Value}");
             token.ThrowIfCancellationRequested();
             File.WriteAllText(Path.Combine(folder, "FRST.txt"), text.ToString());
         }
@@ -166,6 +189,10 @@ namespace DrabeRia.Libs
                 File.Delete(zip);
                 throw;
             }
+            finally
+            {
+                EndCollection();
+            }
             GrabFileName = zip;
         }
     }
@@ -177,6 +204,7 @@ namespace DrabeRia.Libs
         public SendMbCheckJson(CancellationTokenSource cts)
         {
             _token = cts?.Token ?? CancellationToken.None;
+            LogCollector.StartCollection();
         }
 
         /// <summary>Writes mbcheck.json (this machine and its installed products) into the collection folder.</summary>
@@ -246,7 +274,6 @@ namespace DrabeRia.Libs
             CancellationToken outer = cts?.Token ?? CancellationToken.None;
             _cancel = CancellationTokenSource.CreateLinkedTokenSource(outer);
             CancellationToken token = _cancel.Token;
-            LogFilesMgr.UploadCanceled = false;
             Task.Run(() =>
             {
                 try
@@ -255,12 +282,9 @@ namespace DrabeRia.Libs
                     if (string.IsNullOrEmpty(ticket))
                     {
                         FileLogger.Instance.LogError($"No ticket to upload {fileName} to.");
-                        CopyToDesktop(fileName);
                         _tcs.TrySetResult(false);
                         return;
                     }
-                    if (LogFilesMgr.UploadCanceled)
-                        _cancel.Cancel();
                     token.ThrowIfCancellationRequested();
                     result = LogUpload.Post(ticket, fileName, token);
                     if (result.Success && deleteAfter)
@@ -277,7 +301,6 @@ namespace DrabeRia.Libs
                 catch (Exception ex)
                 {
                     FileLogger.Instance.LogError($"Upload of {fileName} failed: {ex.Message}");
-                    CopyToDesktop(fileName);
                     _tcs.TrySetResult(false);
                 }
             });
@@ -287,20 +310,6 @@ namespace DrabeRia.Libs
         {
             _cancel?.Cancel();
             _tcs.TrySetResult(false);
-        }
-
-        private static void CopyToDesktop(string fileName)
-        {
-            try
-            {
-                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-                if (!string.IsNullOrEmpty(desktop) && Directory.Exists(desktop) && File.Exists(fileName))
-                    File.Copy(fileName, Path.Combine(desktop, Path.GetFileName(fileName)), true);
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                FileLogger.Instance.LogError($"Cannot copy {fileName} to the desktop: {ex.Message}");
-            }
         }
     }
 }

@@ -94,11 +94,9 @@ namespace DrabeRia.SELTANIACommon
             Write(result ? "Result: repaired." : "Result: repair failed.");
         }
 
-        /// <summary>Writes the log to the given file, or into the given folder as MBFIXLOG_FILENAME.</summary>
+        /// <summary>Writes the log to the given file.</summary>
         public void SaveLogToFile(string path)
         {
-            if (Directory.Exists(path))
-                path = Path.Combine(path, MBFixLogger.MBFIXLOG_FILENAME);
             string dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);

@@ -1,6 +1,5 @@
 // Stand-in for the maker's libraries: the telemetry contract and stream messages (DrabeRia.Libs, DrabeRia.JSON, DrabeRia.JSON.Telemetry).
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
 using DrabeRia.Libs;
 
@@ -66,12 +65,9 @@ namespace DrabeRia.JSON
 
 namespace DrabeRia.JSON.Telemetry
 {
-    /// <summary>Who sends: this program, its version and the OS.</summary>
+    /// <summary>Who sends: the caller of the stream.</summary>
     public class ClientData
     {
-        public string app_name = "seltevan";
-        public string app_version = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
-        public string os_version = Environment.OSVersion.VersionString;
         public CallerData caller;
     }
 

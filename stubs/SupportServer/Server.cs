@@ -135,8 +135,8 @@ namespace SupportServer
                     Json(res, ParseObject(ReadText(req)) == null ? 400 : 200, new JObject());
                 else if (method == "GET" && path == "versions")
                     Versions(res);
-                else if ((method == "GET" || method == "HEAD") && parts.Length == 2 && parts[0] == "downloads")
-                    Download(req, res, Uri.UnescapeDataString(parts[1]), method == "HEAD");
+                else if (method == "GET" && parts.Length == 2 && parts[0] == "downloads")
+                    Download(res, Uri.UnescapeDataString(parts[1]));
                 else
                     Json(res, 404, new JObject());
             }
@@ -229,7 +229,7 @@ namespace SupportServer
             Send(res, 200, Encoding.UTF8.GetBytes(File.ReadAllText(file)));
         }
 
-        private void Download(HttpListenerRequest req, HttpListenerResponse res, string name, bool head)
+        private void Download(HttpListenerResponse res, string name)
         {
             string file = System.IO.Path.Combine(_root, "downloads", name);
             if (name.Length == 0 || name == ".." || name.IndexOfAny(new[] { '/', '\\' }) >= 0 || !File.Exists(file))
@@ -239,51 +239,9 @@ namespace SupportServer
             }
             using (var fs = File.OpenRead(file))
             {
-                long len = fs.Length, from = 0, to = len - 1;
-                string range = req.Headers["Range"];
-                if (range != null && range.StartsWith("bytes=") && range.IndexOf(',') < 0)
-                {
-                    string[] ab = range.Substring(6).Split('-');
-                    long a, b;
-                    bool ok = ab.Length == 2;
-                    if (ok && ab[0] == "")
-                    {
-                        ok = long.TryParse(ab[1], out b);
-                        from = ok ? Math.Max(0, len - b) : 0;
-                        if (ok && b == 0) from = len;
-                    }
-                    else if (ok && long.TryParse(ab[0], out a))
-                    {
-                        from = a;
-                        if (ab[1] != "") { ok = long.TryParse(ab[1], out b); if (ok) to = Math.Min(b, len - 1); }
-                    }
-                    else ok = false;
-                    if (!ok) { from = 0; to = len - 1; }
-                    else if (from >= len || from > to)
-                    {
-                        res.AddHeader("Content-Range", "bytes */" + len);
-                        Json(res, 416, new JObject());
-                        return;
-                    }
-                    else
-                    {
-                        res.StatusCode = 206;
-                        res.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + len);
-                    }
-                }
-                res.AddHeader("Accept-Ranges", "bytes");
                 res.ContentType = "application/octet-stream";
-                res.ContentLength64 = to - from + 1;
-                if (head) return;
-                fs.Position = from;
-                var buffer = new byte[81920];
-                for (long left = to - from + 1; left > 0;)
-                {
-                    int n = fs.Read(buffer, 0, (int)Math.Min(buffer.Length, left));
-                    if (n <= 0) break;
-                    res.OutputStream.Write(buffer, 0, n);
-                    left -= n;
-                }
+                res.ContentLength64 = fs.Length;
+                fs.CopyTo(res.OutputStream);
             }
         }
 
