@@ -146,21 +146,50 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void TelemetryTogglePersists()
+        public void TelemetryToggleSurvivesARestart()
         {
-            using (new TempHome())
+            using (var home = new TempHome())
             {
                 var vm = Get<AdvancedViewModel>();
-                var changed = 0;
-                vm.PropertyChanged += (s, e) => { if (e.PropertyName == AdvancedViewModel.EnableTelemetryPropertyName) changed++; };
                 Assert.True(vm.EnableTelemetry);
                 vm.EnableTelemetry = false;
-                Assert.False(ConfigData.SendTelemetry);
-                Nav.NavigateTo(AdvancedPage.Actions);
-                Assert.False(vm.EnableTelemetry);
-                vm.EnableTelemetry = true;
-                Assert.True(ConfigData.SendTelemetry);
-                Assert.Equal(2, changed);
+                // The next start reads config.json afresh: here a copy of it in another state folder.
+                using (var next = new TempHome())
+                {
+                    File.Copy(home.PathOf("config.json"), next.PathOf("config.json"));
+                    Assert.False(vm.EnableTelemetry);
+                }
+            }
+        }
+
+        [Fact]
+        public void CancelDuringTheSystemRepairEndsOnTheActionsPage()
+        {
+            var token = new object();
+            using (var home = new TempHome())
+            {
+                var progress = Get<SystemRepairProgressViewModel>();
+                // At the registry backup prompt the user clicks Cancel on the page, then answers Yes.
+                Messenger.Default.Register<MessageBoxNotificationWithAction<bool>>(token, m =>
+                {
+                    Ui.Run(() => { progress.CancelCommand.Execute(null); return Task.CompletedTask; });
+                    m.Execute(true);
+                }, true);
+                try
+                {
+                    Ui.Run(async () =>
+                    {
+                        Nav.NavigateTo(AdvancedPage.SystemRepairProgress, new SystemRepairOptions { FixWMI = true });
+                        Assert.Equal(AdvancedPage.SystemRepairProgress, Nav.CurrentAdvancedPageKey);
+                        await Ui.Until(() => Nav.CurrentAdvancedPageKey == AdvancedPage.Actions);
+                    });
+                    Assert.NotEqual(StepState.Completed, progress.PreOperationsState);
+                    Assert.False(File.Exists(home.PathOf("reboot.requested")));
+                }
+                finally
+                {
+                    Messenger.Default.Unregister(token);
+                }
             }
         }
 
@@ -240,6 +269,33 @@ namespace seltevan.Tests
                     Assert.Equal(RepairPage.ReasonMore, Nav.CurrentRepairPageKey);
                 }
             }
+        }
+
+        [Fact]
+        public void BackFromTheDescriptionKeepsTheProductsForTheNextReason()
+        {
+            using (new TempHome())
+            {
+                var reasons = Get<RepairReasonViewModel>();
+                Nav.NavigateTo(RepairPage.Reason, new RepairContext { RepairPrivacy = true });
+                reasons.RepairMBCrashCommand.Execute(null);
+                string reason = MoreContext().RepairReasons;
+
+                Get<RepairReasonMoreViewModel>().BackCommand.Execute(null);
+                Assert.Equal(RepairPage.Reason, Nav.CurrentRepairPageKey);
+                reasons.RepairMBCrashCommand.Execute(null);
+
+                Assert.Equal(RepairPage.ReasonMore, Nav.CurrentRepairPageKey);
+                var context = MoreContext();
+                Assert.Equal(new object[] { false, true, reason }, new object[] { context.RepairSolsalix, context.RepairPrivacy, context.RepairReasons });
+            }
+        }
+
+        /// <summary>The context the description page holds.</summary>
+        private static RepairContext MoreContext()
+        {
+            var field = typeof(RepairReasonMoreViewModel).GetField("_repairContext", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            return (RepairContext)field.GetValue(Get<RepairReasonMoreViewModel>());
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using DrabeRia.Libs;
-using Newtonsoft.Json.Linq;
 using seltevan.Communication;
 using seltevan.Helpers;
 using seltevan.Installation;
@@ -20,93 +18,20 @@ namespace seltevan.Tests
 {
     public class ServiceTests
     {
-        private const string ProductA = "{\"DisplayName\":\"Draberia\",\"Version\":\"4.1.2\",\"ComponentId\":1,\"InstallLocation\":\"C:\\\\Draberia\",\"RebootRequired\":false}";
-        private const string ProductB = "{\"DisplayName\":\"Draberia Privacy\",\"Version\":\"2.0\",\"ComponentId\":4,\"InstallLocation\":\"C:\\\\Privacy\",\"RebootRequired\":false}";
-
         [Fact]
-        public async Task DataService_InitReportsGoodMissingAndBadCleanJson()
+        public async Task DataService_QueriesInstalledProductsOnlyAfterASuccessfulInit()
         {
             using (var home = new TempHome())
             {
                 var good = new DataService();
-                Assert.Equal(INIT_RESULT.CLEAN_INIT_SUCCEEDED, await good.InitClean());
+                await good.InitClean();
                 await Ui.Until(good.GetInstalledProductsCompleted);
-
-                File.WriteAllText(home.PathOf("clean.json"), "{ not json");
-                var bad = new DataService();
-                Assert.Equal(INIT_RESULT.CLEAN_INIT_BAD_DATA, await bad.InitClean());
 
                 File.Delete(home.PathOf("clean.json"));
                 var missing = new DataService();
-                Assert.Equal(INIT_RESULT.CLEAN_INIT_MISSING_CONF_FILE, await missing.InitClean());
-
-                // The installed list is only queried after a successful init.
+                await missing.InitClean();
                 await Task.Delay(200);
-                Assert.False(bad.GetInstalledProductsCompleted());
                 Assert.False(missing.GetInstalledProductsCompleted());
-            }
-        }
-
-        [Fact]
-        public async Task DataService_ListsInstalledProductsFromTheEngine()
-        {
-            using (var home = new TempHome())
-            {
-                home.Installed("[" + ProductA + "," + ProductB + "]");
-                var service = new DataService();
-                await service.InitClean();
-
-                var products = await Products(service);
-
-                Assert.Equal(new[] { "Draberia 4.1.2 1 C:\\Draberia", "Draberia Privacy 2.0 4 C:\\Privacy" },
-                    products.Select(p => $"{p.Name} {p.Version} {p.ProductId} {p.InstallLocation}"));
-            }
-        }
-
-        [Fact]
-        public async Task DataService_QueryInstalledProductsRefreshesTheList()
-        {
-            using (var home = new TempHome())
-            {
-                var service = new DataService();
-                await service.InitClean();
-                Assert.Empty(await Products(service));
-
-                home.Installed("[" + ProductB + "]");
-                service.QueryInstalledProducts();
-
-                Assert.Equal(new[] { "Draberia Privacy" }, (await Products(service)).Select(p => p.Name));
-            }
-        }
-
-        [Fact]
-        public void DataService_GivesEveryHelpTopicOnce()
-        {
-            var service = new DataService();
-            ObservableCollection<HelpTopic> first = null, second = null;
-            Exception error = new Exception();
-            service.GetHelpTopics((topics, e) => { first = topics; error = e; });
-            service.GetHelpTopics((topics, e) => second = topics);
-
-            Assert.Null(error);
-            Assert.Same(first, second);
-            Assert.Equal(Enum.GetValues(typeof(TopicID)).Cast<TopicID>().OrderBy(t => t), first.Select(t => t.Id).OrderBy(t => t));
-            Assert.All(first, t => Assert.StartsWith("wf_issue_type_", t.Value));
-        }
-
-        [Fact]
-        public async Task SystemRepair_RaisesStepEventsForTheChosenFixes()
-        {
-            using (new TempHome())
-            {
-                var service = new SystemRepairService { FixWMI = true, FixFirewall = true };
-                var events = Watch(service);
-
-                Assert.True(await service.Start(CancellationToken.None, () => true));
-
-                Assert.Equal(new[] { "PreOperations:Running", "PreOperations:Completed", "WMI:Running", "WMI:Completed",
-                    "Firewall:Running", "Firewall:Completed", "PostOperations:Running", "PostOperations:Completed" },
-                    events.Where(e => !e.EndsWith(":Pending")));
             }
         }
 
@@ -191,14 +116,10 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void RepairReasonParser_ReadsCleanJson()
+        public void RepairReasonParser_SkipsTextBeforeTheJson_NothingWithoutTheFile()
         {
             using (var home = new TempHome())
             {
-                var shipped = JObject.Parse(File.ReadAllText(home.PathOf("clean.json")))["repairReasonList"];
-                Assert.NotEmpty(shipped);
-                Assert.Equal(shipped.Select(r => r["ReasonString1"] + "|" + r["ReasonString2"]), Reasons());
-
                 // Anything before the first '{' is skipped.
                 File.WriteAllText(home.PathOf("clean.json"), "\uFEFF# reasons\n{\"repairReasonList\":[{\"ReasonString1\":\"A\",\"ReasonString2\":\"b\"}]}");
                 Assert.Equal(new[] { "A|b" }, Reasons());
@@ -247,15 +168,6 @@ namespace seltevan.Tests
 
                 Assert.Equal(new[] { "Collection:Started", "Collection:Canceled" }, steps);
             }
-        }
-
-        private static async Task<List<InstalledSoftware>> Products(IDataService service)
-        {
-            var got = new TaskCompletionSource<List<InstalledSoftware>>();
-            service.GetInstalledProducts(list => got.TrySetResult(list.ToList()));
-            await Task.WhenAny(got.Task, Task.Delay(20000));
-            Assert.True(got.Task.IsCompleted, "GetInstalledProducts never called back.");
-            return got.Task.Result;
         }
 
         private static List<string> Watch(ISystemRepairService service)

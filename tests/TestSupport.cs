@@ -18,6 +18,9 @@ namespace seltevan.Tests
     {
         private static readonly Dispatcher UiDispatcher = StartThread();
 
+        // What an async void handler threw on the UI thread: in the program that ends the process.
+        private static Exception _unhandled;
+
         private static Dispatcher StartThread()
         {
             var ready = new TaskCompletionSource<Dispatcher>();
@@ -52,6 +55,9 @@ namespace seltevan.Tests
             if (!done.Task.Wait(timeoutMs))
                 throw new TimeoutException("The UI-thread test body did not finish.");
             done.Task.GetAwaiter().GetResult();
+            Exception unhandled = Interlocked.Exchange(ref _unhandled, null);
+            if (unhandled != null)
+                throw new InvalidOperationException("Unhandled exception on the UI thread.", unhandled);
         }
 
         /// <summary>Waits, letting the UI thread run, until the condition holds.</summary>
@@ -77,7 +83,11 @@ namespace seltevan.Tests
 
             public override void Post(SendOrPostCallback d, object state)
             {
-                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => d(state)));
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
+                {
+                    try { d(state); }
+                    catch (Exception e) { _unhandled = e; }
+                }));
             }
 
             public override SynchronizationContext CreateCopy()

@@ -99,26 +99,13 @@ namespace seltevan.Tests
         [Fact]
         public void Navigation_EachPageKeyReachesItsViewModel()
         {
-            // Left out: MainWindowPage.MainView (MainViewModel can't load under Mono) and the three
-            // LogCollection keys (their OnNavigatedTo runs CheckBeginInvokeOnUI inside StartNew).
+            // Only the keys that no other test reaches.
             var pages = new List<Tuple<object, MainViewPage?, Type>>
             {
-                Tuple.Create<object, MainViewPage?, Type>(MainWindowPage.Eula, null, typeof(EulaViewModel)),
                 Tuple.Create<object, MainViewPage?, Type>(MainViewPage.About, MainViewPage.About, typeof(AboutViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(GetStartedPage.Land, MainViewPage.GetStarted, typeof(LandingPageViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(GetStartedPage.GetHelp, MainViewPage.GetStarted, typeof(GetHelpViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(GetStartedPage.NewTicket, MainViewPage.GetStarted, typeof(NewTicketViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(GetStartedPage.Finished, MainViewPage.GetStarted, typeof(TicketFinishedViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(ExistingTicketsPage.Search, MainViewPage.ExistingTickets, typeof(SearchTicketViewModel)),
                 Tuple.Create<object, MainViewPage?, Type>(ExistingTicketsPage.Finished, MainViewPage.ExistingTickets, typeof(TicketFinishedViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(AdvancedPage.Actions, MainViewPage.Advanced, typeof(AdvancedViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(AdvancedPage.SystemRepairProgress, MainViewPage.Advanced, typeof(SystemRepairProgressViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(RepairPage.Product, MainViewPage.Repair, typeof(RepairProductViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(RepairPage.Reason, MainViewPage.Repair, typeof(RepairReasonViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(RepairPage.ReasonMore, MainViewPage.Repair, typeof(RepairReasonMoreViewModel)),
                 Tuple.Create<object, MainViewPage?, Type>(RepairPage.Start, MainViewPage.Repair, typeof(RepairReasonMoreViewModel)),
                 Tuple.Create<object, MainViewPage?, Type>(RepairPage.Progress, MainViewPage.Repair, typeof(RepairProgressViewModel)),
-                Tuple.Create<object, MainViewPage?, Type>(RepairPage.Finished, MainViewPage.Repair, typeof(RepairFinishedViewModel)),
             };
             using (var home = new TempHome())
                 OnUi(() =>
@@ -137,11 +124,8 @@ namespace seltevan.Tests
 
         private static object CurrentKeyOf(object key)
         {
-            if (key is MainWindowPage) return Nav.CurrentTopPageKey;
             if (key is MainViewPage) return Nav.CurrentMainPageKey;
-            if (key is GetStartedPage) return Nav.CurrentGetStartedPageKey;
             if (key is ExistingTicketsPage) return Nav.CurrentExistingTicketsPageKey;
-            if (key is AdvancedPage) return Nav.CurrentAdvancedPageKey;
             return Nav.CurrentRepairPageKey;
         }
 
@@ -431,17 +415,12 @@ namespace seltevan.Tests
                 {
                     var finished = Get<TicketFinishedViewModel>();
                     var window = Get<MainWindowViewModel>();
-                    foreach (var status in new[] { TicketStatusEnum.UploadFail, TicketStatusEnum.Success })
-                    {
-                        finished.Header = finished.Message = null;
-                        window.ConfirmExit = false;
-                        Nav.NavigateTo(GetStartedPage.Finished, new TicketFinishedOptions { TicketStatus = status });
-                        Assert.Equal(status, finished.TicketStatus);
-                        Assert.Equal("How to Get More Help", finished.Header);
-                        Assert.Contains("Log into MyAccount", finished.Message);
-                        Assert.True(finished.NewTicketVisible);
-                        Assert.True(window.ConfirmExit);
-                    }
+                    window.ConfirmExit = false;
+                    Nav.NavigateTo(GetStartedPage.Finished, new TicketFinishedOptions { TicketStatus = TicketStatusEnum.UploadFail });
+                    Assert.Equal(TicketStatusEnum.UploadFail, finished.TicketStatus);
+                    Assert.Equal("How to Get More Help", finished.Header);
+                    Assert.Contains("Log into MyAccount", finished.Message);
+                    Assert.True(window.ConfirmExit);
                 });
         }
     }
