@@ -78,7 +78,7 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public async Task InstallPrivacy_DownloadsRunsAndDeletesTheServedInstaller()
+        public async Task InstallPrivacy_DownloadsRunsAndDeletesTheServedInstaller_FailedDownloadReportsItsExitCode()
         {
             using (var home = new TempHome())
             using (var server = new SupportServer.Server(SupportServer.Server.FreePort()))
@@ -94,24 +94,15 @@ namespace seltevan.Tests
                 Assert.StartsWith(home.Folder, process.FileName);
                 Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "downloads", "DraberiaSetup.exe")), process.Content);
                 Assert.False(File.Exists(process.FileName));
-            }
-        }
 
-        [Fact]
-        public async Task InstallPrivacy_FailedDownloadReportsItsExitCode()
-        {
-            using (var home = new TempHome())
-            using (var server = new SupportServer.Server(SupportServer.Server.FreePort()))
-            {
-                server.Start();
-                var process = new FakeProcess();
-                var install = new InstallPrivacy(new PartialDownloader(new HttpClient(), home.Folder, null), process);
+                var failing = new FakeProcess();
+                install = new InstallPrivacy(new PartialDownloader(new HttpClient(), home.Folder, null), failing);
 
-                var result = await install.Install(server.BaseUrl + "downloads/Missing.exe", null, null, CancellationToken.None);
+                result = await install.Install(server.BaseUrl + "downloads/Missing.exe", null, null, CancellationToken.None);
 
                 Assert.Equal(ExitCode.BadData, result.ExitCode);
                 Assert.IsType<HttpRequestException>(result.Exception);
-                Assert.Empty(process.Calls);
+                Assert.Empty(failing.Calls);
             }
         }
 

@@ -70,7 +70,7 @@ namespace DrabeRia.Libs
         }
     }
 
-    /// <summary>The log session; CancelUpload raises the flag the log upload checks.</summary>
+    /// <summary>The log session: start, end and the user's cancel of an upload, logged.</summary>
     public static class LogFilesMgr
     {
         public static void Start()
