@@ -37,7 +37,7 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void SearchTicket_FindsById_FailureWhenUnknownOrDown_LimitExceeded()
+        public void SearchTicket_FindsById_FailureWhenUnknownListlessOrDown_LimitExceeded()
         {
             Serve(server =>
             {
@@ -48,7 +48,9 @@ namespace seltevan.Tests
                 Assert.Equal(id, found.Item1.Single().ticket_id);
                 Assert.Equal(TicketSearchStatus.Failure, Search(Email, "999999").Item2);
                 Assert.Equal(TicketSearchStatus.LimitExceeded, Search(Email, id).Item2);
-            }, queryLimit: 2);
+                // An OK reply that carries no ticket list (a file served in its place) is a failure too.
+                Run(server.BaseUrl + "downloads/", () => Assert.Equal(TicketSearchStatus.Failure, Search(Email, id).Item2));
+            }, root => File.WriteAllText(Directory.CreateDirectory(Path.Combine(root, "downloads")).FullName + "/tickets", "{\"status\":\"OK\",\"tickets\":null}"), queryLimit: 2);
             // NetworkDown is only reported when the machine has no network at all.
             Down(() => Assert.Equal(NetworkMonitor.IsAvailable ? TicketSearchStatus.Failure : TicketSearchStatus.NetworkDown, Search(Email, "1000").Item2));
         }
@@ -92,11 +94,11 @@ namespace seltevan.Tests
                 var telemetry = Get<ITelemetryService>();
                 ConfigData.SendTelemetry = false;
                 telemetry.SendUserActionStream("Off", "Test", OBJECT_TYPE.BUTTON);
-                Assert.Equal(TaskStatus.Created, telemetry.SendClientStream(TRIGGER_TYPE.CLOSESUPPORT, "Test").Status);
+                Assert.True(telemetry.SendClientStream(TRIGGER_TYPE.CLOSESUPPORT, "Test").Wait(2000));
 
                 ConfigData.SendTelemetry = true;
                 telemetry.SendUserActionStream("On", "Test", OBJECT_TYPE.BUTTON);
-                Assert.True(((Task<Task>)telemetry.SendClientStream(TRIGGER_TYPE.CLOSESUPPORT, "Test")).Unwrap().Wait(20000));
+                Assert.True(telemetry.SendClientStream(TRIGGER_TYPE.CLOSESUPPORT, "Test").Wait(20000));
                 Assert.Equal(1, server.TelemetryCount("client"));
                 WaitFor(() => server.TelemetryCount("useraction") > 0);
                 Thread.Sleep(200);
@@ -194,7 +196,9 @@ namespace seltevan.Tests
         private static Tuple<List<TicketInfo>, TicketSearchStatus> Search(string email, string id)
         {
             var answer = new TaskCompletionSource<Tuple<List<TicketInfo>, TicketSearchStatus>>();
-            Get<ISearchTicket>().GetTicketList(email, id, (list, status) => answer.TrySetResult(Tuple.Create(list, status)));
+            var search = Get<ISearchTicket>();
+            // Called on the UI thread as the search page does, where the search continues.
+            Ui.Run(() => { search.GetTicketList(email, id, (list, status) => answer.TrySetResult(Tuple.Create(list, status))); return Task.CompletedTask; });
             Assert.True(answer.Task.Wait(20000));
             return answer.Task.Result;
         }

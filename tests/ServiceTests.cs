@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,6 +33,14 @@ namespace seltevan.Tests
                 await missing.InitClean();
                 await Task.Delay(200);
                 Assert.False(missing.GetInstalledProductsCompleted());
+
+                // The failed init leaves no query to wait for: the list comes back empty.
+                var empty = new TaskCompletionSource<List<InstalledSoftware>>();
+                missing.GetInstalledProducts(empty.SetResult);
+                Assert.Same(empty.Task, await Task.WhenAny(empty.Task, Task.Delay(5000)));
+                Assert.Empty(await empty.Task);
+                var query = Task.Run(() => missing.QueryInstalledProducts());
+                Assert.Same(query, await Task.WhenAny(query, Task.Delay(5000)));
             }
         }
 
@@ -107,6 +116,25 @@ namespace seltevan.Tests
         }
 
         [Fact]
+        public async Task PartialDownloader_DownloadsInChunksWithoutETagOrFileName_WriterKeepsItsText()
+        {
+            using (var home = new TempHome())
+            {
+                var content = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
+                var downloader = new PartialDownloader(new HttpClient(new RangeHandler(content)), home.Folder, "setup.bin");
+
+                var data = await downloader.Download("http://127.0.0.1/setup.bin", false, null, CancellationToken.None);
+
+                Assert.True(data.IsDownloadComplete);
+                Assert.Equal(content, File.ReadAllBytes(home.PathOf("setup.bin")));
+
+                using (var writer = (TextWriter)new StreamWriterFactory().CreateInstance(home.PathOf("note.txt")))
+                    writer.Write("written");
+                Assert.Equal("written", File.ReadAllText(home.PathOf("note.txt")));
+            }
+        }
+
+        [Fact]
         public void RepairReasonParser_SkipsTextBeforeTheJson_NothingWithoutTheFile()
         {
             using (var home = new TempHome())
@@ -130,11 +158,11 @@ namespace seltevan.Tests
             {
                 var steps = new List<string>();
                 string zip = null;
-                new LogCollectionService().GatherLogs(false, (step, status, file) =>
+                ((ILogCollectionService)new LogCollectionService()).GatherLogs(false, (step, status, file) =>
                 {
                     steps.Add(step + ":" + status);
                     zip = file;
-                }, new CancellationTokenSource());
+                });
 
                 Assert.Equal(new[] { "Collection:Started", "Collection:Success", "Tool:Started", "Tool:Success",
                     "Compression:Started", "Compression:Success", "Upload:Started", "Upload:" + (hasDesktop ? "Success" : "Failure") }, steps);
@@ -175,6 +203,28 @@ namespace seltevan.Tests
             return parser.RepairReasonStrings.Select(r => r.ReasonString1 + "|" + r.ReasonString2).ToList();
         }
 
+        /// <summary>Answers HEAD with the length alone (no ETag, no file name) and GET with the range asked for.</summary>
+        private sealed class RangeHandler : HttpMessageHandler
+        {
+            private readonly byte[] _content;
+
+            public RangeHandler(byte[] content) { _content = content; }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var range = request.Headers.Range?.Ranges.Single();
+                int from = (int)(range?.From ?? 0), to = (int)Math.Min(range?.To ?? _content.Length, _content.Length - 1);
+                bool head = request.Method == HttpMethod.Head;
+                var response = new HttpResponseMessage(head ? HttpStatusCode.OK : HttpStatusCode.PartialContent)
+                {
+                    Content = new ByteArrayContent(head ? new byte[0] : _content.Skip(from).Take(to - from + 1).ToArray())
+                };
+                if (head)
+                    response.Content.Headers.ContentLength = _content.Length;
+                return Task.FromResult(response);
+            }
+        }
+
         /// <summary>Records what InstallPrivacy asks of the process, and the file it was given to start.</summary>
         private sealed class FakeProcess : IProcess
         {
@@ -186,7 +236,7 @@ namespace seltevan.Tests
             public bool Start()
             {
                 Calls.Add("Start");
-                FileName = StartInfo.Instance.FileName;
+                FileName = StartInfo.FileName;
                 Content = File.ReadAllText(FileName);
                 return true;
             }

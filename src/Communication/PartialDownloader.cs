@@ -204,7 +204,7 @@ namespace seltevan.Communication
 
                 lock (_syncLock)
                 {
-                    _downloadProgress.Add(url, dData);
+                    _downloadProgress[url] = dData;
                 }
             }
 
@@ -339,9 +339,9 @@ namespace seltevan.Communication
                 var headResponse = await _client.SendAsync(head);
                 await headResponse.EnsureSuccessStatusCodeAndReadBody();
 
-                var etag = headResponse.Headers.ETag.Tag; // we dont really use etags, so start downloading right away
+                var etag = headResponse.Headers.ETag?.Tag; // we dont really use etags, so start downloading right away
                 var totalBytes = headResponse.Content.Headers.ContentLength.GetValueOrDefault();
-                var destinationFile = GetDownloadFileName(headResponse.Content.Headers.ContentDisposition.FileName?.Replace("\"", string.Empty));
+                var destinationFile = GetDownloadFileName(headResponse.Content.Headers.ContentDisposition?.FileName?.Replace("\"", string.Empty));
 
                 return new DownloadData { TotalBytes = totalBytes, SourceFile = destinationFile };
             }

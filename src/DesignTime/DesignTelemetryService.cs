@@ -12,7 +12,7 @@ namespace seltevan.DesignTime
         public void SendAppLogStream(string error) {}
         public Task SendClientStream(TRIGGER_TYPE Trigger, string location)
         {
-            return new Task(() => {  });
+            return Task.CompletedTask;
         }
         public void SendUserActionStream(string ButtonName, string location, OBJECT_TYPE objectType = OBJECT_TYPE.BUTTON)
         {}

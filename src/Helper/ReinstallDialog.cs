@@ -72,7 +72,7 @@ namespace seltevan.Helper
                 };
 
                 //Show error message if we have vaild ViewModel service
-                if (vm.dialogService != null && !string.IsNullOrEmpty(title) && !string.IsNullOrEmpty(msg))
+                if (vm?.dialogService != null && !string.IsNullOrEmpty(title) && !string.IsNullOrEmpty(msg))
                 {
                     // The Ok action logs the failure and reports the click once the user closes
                     // the error.

@@ -20,7 +20,7 @@ namespace seltevan.Helper
         public async void GetTicketList(string email, string ticketId, Action<List<TicketInfo>, SEARCH_STATUS> callback)
         {
             // Declared async void, so callers cannot await it; the callback is the only completion
-            // signal, and exceptions other than ClientApplicationException are not caught here.
+            // signal, and any other exception is reported as a failure.
             try
             {
                 RESTAPI mb_rest = new RESTAPI(RESTAPI.RequestServiceTicketUrl, HttpVerb.Get);
@@ -68,6 +68,11 @@ namespace seltevan.Helper
                 {
                     callback(null, SEARCH_STATUS.FAILURE);
                 }
+            }
+            catch (Exception ex)
+            {
+                FileLogger.Instance.LogError(ex.Message);
+                callback(null, SEARCH_STATUS.FAILURE);
             }
         }
     }

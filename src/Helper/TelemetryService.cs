@@ -55,14 +55,13 @@ namespace seltevan.Helper
             Task task;
 
 
-            // With telemetry off the returned task is never started, so awaiting it would not
-            // complete.
+            // With telemetry off the returned task is already complete.
             if (!DrabeRia.Libs.ConfigData.SendTelemetry)
-                return new Task(() => { });
+                return Task.CompletedTask;
 
             task = null;
-            // StartNew with an async lambda gives back the outer task, which finishes at the first
-            // await, not when the post completes.
+            // Unwrap gives back the inner task of the async lambda, which finishes when the post
+            // completes.
             task = Task.Factory.StartNew(async () =>
             {
                 try
@@ -96,7 +95,7 @@ namespace seltevan.Helper
                     DrabeRia.Libs.FileLogger.Instance.LogError(ex.Message);
                     return;
                 }
-            });
+            }).Unwrap();
             return task;
         }
 

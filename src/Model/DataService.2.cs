@@ -137,6 +137,10 @@ namespace seltevan.Model
                     FileLogger.Instance.LogError(e.Message + " " + err.Message);
                 }
             }
+            catch (Exception e)
+            {
+                FileLogger.Instance.LogError(e.Message);
+            }
 
             // Zero also results when the native query fails, since the list was cleared before the
             // call.
@@ -156,6 +160,10 @@ namespace seltevan.Model
                 {
                     FileLogger.Instance.LogError(e.Message + " " + err.Message);
                 }
+            }
+            catch (Exception e)
+            {
+                FileLogger.Instance.LogError(e.Message);
             }
             // The callback receives the shared list instance, which a later query clears and
             // refills.

@@ -245,9 +245,10 @@ namespace seltevan.Model
                 await _initTask;
             }
 
-            // If init did not succeed, this task was never started and stays Created, so the await
-            // here never completes and the callback is not called.
-            if (!(TaskStatus.Canceled == _installedSoftwareTask.Status
+            // If init did not succeed, this task was never started, so it is not awaited and the
+            // callback gets the empty list.
+            if (INIT_RESULT.CLEAN_INIT_SUCCEEDED == _initTask.Result
+                && !(TaskStatus.Canceled == _installedSoftwareTask.Status
                 || TaskStatus.Faulted == _installedSoftwareTask.Status
                 || TaskStatus.RanToCompletion == _installedSoftwareTask.Status))
             {
@@ -277,10 +278,11 @@ namespace seltevan.Model
         /// </summary>
         public void WaitGetInstalledProducts()
         {
-            // Blocks the calling thread; like the await above, it never returns if either task was
-            // never started.
+            // Blocks the calling thread; like the await above, it never returns if init was never
+            // started, and it skips the software task that a failed init never starts.
             _initTask.Wait();
-            _installedSoftwareTask.Wait();
+            if (INIT_RESULT.CLEAN_INIT_SUCCEEDED == _initTask.Result)
+                _installedSoftwareTask.Wait();
         }
 
         /// <summary>

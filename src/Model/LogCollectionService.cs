@@ -18,6 +18,7 @@ namespace seltevan.Model
         {
             string lfp = "";
             LogCollectionStep operation = LogCollectionStep.Collection;
+            tokenSource = tokenSource ?? new CancellationTokenSource();
 
             try
             {
@@ -75,9 +76,8 @@ namespace seltevan.Model
                     operation = LogCollectionStep.Tool;
                     callback(operation, LogCollectionStatus.Started, lfp);
 
-                    // Start resumes the stopwatch without a reset, so every elapsed time after
-                    // this includes the earlier steps.
-                    stopwatch.Start();
+                    // Restart resets the stopwatch, so each elapsed time is that step's own.
+                    stopwatch.Restart();
                     var collectFrstLogs = disposableList.Add(new CollectFrstLogs());
                     collectFrstLogs.CollectLogs(tokenSource);
                     bool isCompleted = collectFrstLogs.tcsTask.Wait(Convert.ToInt32(remainingTimeFromPreviousStep.TotalMilliseconds), tokenSource.Token);
@@ -95,7 +95,7 @@ namespace seltevan.Model
                     callback(operation, LogCollectionStatus.Started, lfp);
 
                     string grab_log_fn = string.Empty;
-                    stopwatch.Start();
+                    stopwatch.Restart();
                     var collectMbgrabLogs = disposableList.Add(new CollectMbgrabLogs());
                     collectMbgrabLogs.CollectLogs(tokenSource);
                     awaitableTasks.Add(collectMbgrabLogs.tcsTask);
@@ -128,7 +128,7 @@ namespace seltevan.Model
                     if (shouldUpload)
                     {
                         // Start a log upload task to the Ticket Request Service(API)
-                        stopwatch.Start();
+                        stopwatch.Restart();
                         var uploadLogTask = new UploadLogs();
                         uploadLogTask.UploadLog(grab_log_fn, true, tokenSource);
                         // The upload is bounded by its own separate timeout.
@@ -194,12 +194,12 @@ namespace seltevan.Model
             }
             catch (AggregateException e)
             {
-                // AggregateException is only logged, so the callback gets no final status for the
-                // current step.
+                // AggregateException is logged and reported as a failure of the current step.
                 foreach (var ie in e.InnerExceptions)
                 {
                     FileLogger.Instance.LogError(e.Message + " " + ie.Message);
                 }
+                callback(operation, LogCollectionStatus.Failure, lfp);
             }
         }
 

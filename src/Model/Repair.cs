@@ -73,7 +73,7 @@ namespace seltevan.Model
                     }
 
                     // Collect mbGrab Logs - group 2.
-                    stopwatch.Start();
+                    stopwatch.Restart();
                     var collectMbgrabLogs = disposableList.Add(new CollectMbgrabLogs());
                     collectMbgrabLogs.StoreLogs(null);
                     isCompleted = collectMbgrabLogs.tcsTask.Wait(Convert.ToInt32(remainingTimeForPreviousStep.TotalMilliseconds));

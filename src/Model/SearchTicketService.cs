@@ -54,6 +54,11 @@ namespace seltevan.Model
                     callback(null, TicketSearchStatus.Failure);
                 }
             }
+            catch (Exception exception)
+            {
+                FileLogger.Instance.LogError(exception.Message);
+                callback(null, TicketSearchStatus.Failure);
+            }
         }
     }
 }

@@ -30,7 +30,7 @@ namespace seltevan.Model
         {
             if (!ConfigData.SendTelemetry)
             { // caller determines if Telemetry should be sent based on UI options selected
-                return new Task(() => { });
+                return Task.CompletedTask;
             }
             return Task.Factory.StartNew(async () =>
             {
@@ -61,7 +61,7 @@ namespace seltevan.Model
                 {
                     FileLogger.Instance.LogError(clientAppException.Message);
                 }
-            });
+            }).Unwrap();
         }
 
 

@@ -95,7 +95,7 @@ namespace seltevan.Model
                 {
                     return uninstallString;
                 }
-                var programFilesPath = Environment.GetEnvironmentVariable("%PROGRAMFILES%", EnvironmentVariableTarget.Machine);
+                var programFilesPath = Environment.GetEnvironmentVariable("ProgramFiles");
                 if (String.IsNullOrEmpty(programFilesPath)) { programFilesPath = "C:\\Program Files"; }
                 return Path.Combine(programFilesPath, ConsumerProgramFilesPath);
             }
@@ -114,7 +114,7 @@ namespace seltevan.Model
 
         private static string GetUninstallStringFromHiveKey(RegistryKey hiveKey)
         {
-            var registryKey = hiveKey.OpenSubKey(ConsumerUninstallKey);
+            using (var registryKey = hiveKey.OpenSubKey(ConsumerUninstallKey))
             if (registryKey != null)
             {
                 var uninstallString = Convert.ToString(registryKey.GetValue(InstallLocationValueName));

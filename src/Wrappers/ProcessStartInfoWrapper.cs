@@ -115,12 +115,12 @@ namespace seltevan.Wrappers
         /// <summary>
         /// Gets or sets the arguments.
         /// </summary>
-        public string Arguments { get; set; }
+        public string Arguments { get { return this.Instance.Arguments; } set { this.Instance.Arguments = value; } }
 
         /// <summary>
         /// Gets or sets the file name.
         /// </summary>
-        public string FileName { get; set; }
+        public string FileName { get { return this.Instance.FileName; } set { this.Instance.FileName = value; } }
 
         /// <summary>
         /// Gets the instance.
@@ -130,18 +130,17 @@ namespace seltevan.Wrappers
         /// <summary>
         /// Gets or sets a value indicating whether use shell execute.
         /// </summary>
-        public bool UseShellExecute { get; set; }
+        public bool UseShellExecute { get { return this.Instance.UseShellExecute; } set { this.Instance.UseShellExecute = value; } }
 
         /// <summary>
         /// Gets or sets a value indicating whether redirect standard output.
         /// </summary>
-        public bool RedirectStandardOutput { get; set; }
+        public bool RedirectStandardOutput { get { return this.Instance.RedirectStandardOutput; } set { this.Instance.RedirectStandardOutput = value; } }
 
         /// <summary>
-        /// Held on the wrapper only, like the properties above; Instance.WorkingDirectory is set
-        /// separately.
+        /// Gets or sets the working directory.
         /// </summary>
-        public string WorkingDirectory { get; set; }
+        public string WorkingDirectory { get { return this.Instance.WorkingDirectory; } set { this.Instance.WorkingDirectory = value; } }
 
         #endregion
     }

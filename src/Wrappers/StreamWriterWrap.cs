@@ -34,5 +34,22 @@ namespace seltevan.Wrappers
         {
             get { return this.StreamWriterInstance.BaseStream; }
         }
+
+        public override void Write(char value)
+        {
+            this.StreamWriterInstance.Write(value);
+        }
+
+        public override void Flush()
+        {
+            this.StreamWriterInstance.Flush();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                this.StreamWriterInstance.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
