@@ -239,6 +239,21 @@ namespace seltevan.Tests
         }
 
         [Fact]
+        public void Dialogs_ConfirmWithoutACallbackReturnsTheAnswer()
+        {
+            var token = new object();
+            Messenger.Default.Register<MessageBoxNotificationWithAction<bool>>(token, m => m.Execute(true), true);
+            try
+            {
+                Assert.True(Get<IDialogService>().ShowMessage("Go on?", "Title", "Yes", "No", "Yes", null).Result);
+            }
+            finally
+            {
+                Messenger.Default.Unregister(token);
+            }
+        }
+
+        [Fact]
         public void GetHelp_TopicGivesLinks_PassedTopicPreselected_CreateTicketOpensNewTicket()
         {
             using (var home = new TempHome())

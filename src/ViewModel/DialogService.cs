@@ -86,8 +86,7 @@ namespace seltevan.ViewModel
             return Task.Factory.StartNew(() =>
             {
                 MessengerSend(message, title, MessageBoxButtonVM.OK, MessageBoxImageVM.Error);
-                // A null callback is allowed here. The ShowMessage overload below calls it
-                // unconditionally.
+                // A null callback is allowed here, as in the ShowMessage overloads below.
                 if (afterHideCallback != null)
                 {
                     afterHideCallback();
@@ -100,7 +99,7 @@ namespace seltevan.ViewModel
             return Task.Factory.StartNew(() =>
             {
                 MessengerSend(message, title, MessageBoxButtonVM.OK, MessageBoxImageVM.Information);
-                afterHideCallback();
+                afterHideCallback?.Invoke();
             });
         }
         public Task<bool> ShowMessage(string message, string title, string buttonConfirmText, string buttonCancelText, string defaultButton, Action<bool> afterHideCallback)
@@ -145,7 +144,7 @@ namespace seltevan.ViewModel
                         DefaultResult = defaultResult
                     }, (result) => { Response =  result; }));
 
-                    afterHideCallback(Response);
+                    afterHideCallback?.Invoke(Response);
 
                     return Response;
                 });
