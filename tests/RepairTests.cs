@@ -146,6 +146,37 @@ namespace seltevan.Tests
         }
 
         [Fact]
+        public void FixWhileTheProductScanRunsClearsTheBusyTextAfterIt()
+        {
+            var token = new object();
+            using (var home = new TempHome())
+            {
+                var shown = Boxes(token);
+                try
+                {
+                    home.Installed("[" + Protection + "," + Endpoint + "]");
+                    // A data service whose scan starts only after the click.
+                    var data = new DataService();
+                    var vm = new AdvancedViewModel(Nav, data, Get<IDialogService>(), Get<IProgressService>(), Get<ITelemetryService>());
+                    Ui.Run(async () =>
+                    {
+                        vm.EnableFixCheckbox = true;
+                        vm.EnableBFEFix = true;
+                        var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                        vm.FixCommand.Execute(null);
+                        Assert.True(vm.IsBusy);
+                        await Ui.Until(() => Shown(shown, "not intended for use with Endpoint Protection"));
+                    });
+                    Assert.False(vm.IsBusy);
+                }
+                finally
+                {
+                    Messenger.Default.Unregister(token);
+                }
+            }
+        }
+
+        [Fact]
         public void TelemetryToggleSurvivesARestart()
         {
             using (var home = new TempHome())

@@ -280,8 +280,8 @@ namespace seltevan.ViewModel
         public RelayCommand FixCommand { get; private set; }
         private async void ExecuteFixCommand()
         {
-            // The product scan may still be running; this blocks until it ends so that the
-            // endpoint check below sees the full list, and shows a busy message meanwhile.
+            // The product scan may still be running; this waits off the UI thread until it ends so
+            // that the endpoint check below sees the full list, and shows a busy message meanwhile.
             if (!_dataService.GetInstalledProductsCompleted())
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
@@ -289,7 +289,7 @@ namespace seltevan.ViewModel
                     this.IsBusy = true;
                     this.BusyText = "Looking for installed Draberia products...";
                 });
-                _dataService.WaitGetInstalledProducts();
+                await Task.Run(() => _dataService.WaitGetInstalledProducts());
             }
 
             bool endpointAgent = false;
@@ -301,16 +301,25 @@ namespace seltevan.ViewModel
                 // an entry with an empty or null version does not block repair.
                 endpointAgent = list.Any(a => a.ProductId == 1024 && !string.IsNullOrEmpty(a.Version));
             });
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                IsBusy = false;
+            });
             if (endpointAgent)
             {
-                // The backing fields are written directly so the setters send no telemetry and no
-                // per-box notifications; RaiseCanExecuteChanged then turns Fix off because
-                // _enableFixCheckbox is false.
+                // The backing fields are written directly so the setters send no telemetry; the
+                // boxes are told of the change, and RaiseCanExecuteChanged then turns Fix off
+                // because _enableFixCheckbox is false.
                 _enableFixCheckbox = false;
                 _enableWMIFix = false;
                 _enableBFEFix = false;
                 _enableRpcSsFix = false;
                 _enableFirewallFix = false;
+                RaisePropertyChanged(() => EnableFixCheckbox);
+                RaisePropertyChanged(() => EnableWMIFix);
+                RaisePropertyChanged(() => EnableBFEFix);
+                RaisePropertyChanged(() => EnableRpcSsFix);
+                RaisePropertyChanged(() => EnableFirewallFix);
                 FixCommand.RaiseCanExecuteChanged();
                 await _dialogService.ShowError("We were unable to run Repair System. This version of the Draberia Support Tool only supports our Premium and Teams products and is not intended for use with Endpoint Protection or Endpoint Detection and Response. \n\nPlease contact Draberia Business Support for further assistance.", "Draberia Support Tool Error", "OK", () =>
                 {
@@ -327,6 +336,11 @@ namespace seltevan.ViewModel
                 _enableBFEFix = false;
                 _enableRpcSsFix = false;
                 _enableFirewallFix = false;
+                RaisePropertyChanged(() => EnableFixCheckbox);
+                RaisePropertyChanged(() => EnableWMIFix);
+                RaisePropertyChanged(() => EnableBFEFix);
+                RaisePropertyChanged(() => EnableRpcSsFix);
+                RaisePropertyChanged(() => EnableFirewallFix);
                 FixCommand.RaiseCanExecuteChanged();
                 // Only this dialog sends an unlock message from its callback; the endpoint branch
                 // above returns without one.
@@ -527,7 +541,7 @@ namespace seltevan.ViewModel
             }
 
             // Only when elevation reports Allowed does cleanup run in this process; on any other
-            // status the method just ends here.
+            // status Clean is enabled again and the UI unlocked.
             var elevateState = new SelfElevationMgr().ElevateSelf("-upgrade");
             if (elevateState == SelfElevationMgr.Status.Allowed)
             {
@@ -555,6 +569,15 @@ namespace seltevan.ViewModel
                     cleanup.CleanupEnded -= OnCleanupEnded;
                     FileLogger.Instance.LogInfo("Exit from StartCleanTask.");
                 }
+            }
+            else
+            {
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    this._enableCleanCommand = true;
+                    this.CleanCommand.RaiseCanExecuteChanged();
+                    Messenger.Default.Send(new LockUIMessage { Locked = false });
+                });
             }
         }
         private void OnCleanupStarted(object sender, EventArgs args)
