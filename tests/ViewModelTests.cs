@@ -239,6 +239,25 @@ namespace seltevan.Tests
         }
 
         [Fact]
+        public void Landing_RepairWhileTheProductScanRunsShowsTheBusyText()
+        {
+            using (var home = new TempHome())
+                Ui.Run(async () =>
+                {
+                    Products(home, Product((uint)ProductCode.DRABERIA_ANTIMALWARE_SETUP));
+                    // A data service whose scan starts only after the click.
+                    var data = new DataService();
+                    var land = new LandingPageViewModel(Nav, data, Get<IDialogService>(), Get<ITelemetryService>());
+                    Nav.NavigateTo(GetStartedPage.Land);
+                    var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                    land.GoToRepairCommand.Execute(null);
+                    Assert.True(land.IsBusy);
+                    await Ui.Until(() => Nav.CurrentMainPageKey == MainViewPage.Repair);
+                    Assert.False(land.IsBusy);
+                });
+        }
+
+        [Fact]
         public void Dialogs_ConfirmWithoutACallbackReturnsTheAnswer()
         {
             var token = new object();

@@ -60,12 +60,12 @@ namespace seltevan.ViewModel
         {
             _telemetryService.SendUserActionStream("No Ticket", "Landing page", OBJECT_TYPE.NONE);
 
-            // Blocks until the installed-product scan finishes, so the callback below sees a
-            // complete list; the busy text is shown only when a wait is actually needed.
+            // Waits off the UI thread until the installed-product scan finishes, so the callback
+            // below sees a complete list; the busy text is shown only when a wait is actually needed.
             if (!_dataService.GetInstalledProductsCompleted())
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() => { IsBusy = true; BusyText = "Looking for installed Draberia products..."; });
-                _dataService.WaitGetInstalledProducts();
+                await System.Threading.Tasks.Task.Run(() => _dataService.WaitGetInstalledProducts());
             }
 
             bool canDoRepair = false;
