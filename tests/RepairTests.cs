@@ -322,6 +322,37 @@ namespace seltevan.Tests
             }
         }
 
+        [Fact]
+        public void RepairWhileTheProductScanRunsClearsTheBusyTextWhenItStops()
+        {
+            var token = new object();
+            using (var home = new TempHome())
+            {
+                var shown = Boxes(token);
+                try
+                {
+                    home.Installed("[" + Protection + "," + Endpoint + "]");
+                    // A data service whose scan starts only after the click.
+                    var data = new DataService();
+                    var vm = new RepairReasonMoreViewModel(Nav, data, Get<IDialogService>(), Get<ITelemetryService>());
+                    Ui.Run(async () =>
+                    {
+                        Nav.NavigateTo(GetStartedPage.Land);
+                        var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                        vm.RepairCommand.Execute(null);
+                        Assert.True(vm.IsBusy);
+                        await Ui.Until(() => Nav.CurrentGetStartedPageKey == GetStartedPage.Finished);
+                    });
+                    Assert.True(Shown(shown, "not intended for use with Endpoint Protection"));
+                    Assert.False(vm.IsBusy);
+                }
+                finally
+                {
+                    Messenger.Default.Unregister(token);
+                }
+            }
+        }
+
         /// <summary>The context the description page holds.</summary>
         private static RepairContext MoreContext()
         {

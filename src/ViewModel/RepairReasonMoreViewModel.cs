@@ -141,8 +141,8 @@ namespace seltevan.ViewModel
                     BusyText = "Looking for installed Draberia products...";
                 });
 
-                // wait until get installed products complete
-                _dataService.WaitGetInstalledProducts();
+                // wait until get installed products complete, off the UI thread
+                await Task.Run(() => _dataService.WaitGetInstalledProducts());
             }
 
             bool canDoRepair = false;
@@ -158,6 +158,11 @@ namespace seltevan.ViewModel
                 // entry with an empty version does not block the repair.
                 endpointAgent = list.Any(a => a.ProductId == 1024u && (!string.IsNullOrEmpty(a.Version)));
                   
+            });
+
+            // stop animation
+            DispatcherHelper.CheckBeginInvokeOnUI(() => {
+                IsBusy = false;
             });
 
             // This check comes before the tamper check, so a business install gets this message
