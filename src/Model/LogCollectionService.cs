@@ -194,12 +194,12 @@ namespace seltevan.Model
             }
             catch (AggregateException e)
             {
-                // AggregateException is only logged, so the callback gets no final status for the
-                // current step.
+                // A faulted task ends the current step as a failure.
                 foreach (var ie in e.InnerExceptions)
                 {
                     FileLogger.Instance.LogError(e.Message + " " + ie.Message);
                 }
+                callback(operation, LogCollectionStatus.Failure, lfp);
             }
         }
 

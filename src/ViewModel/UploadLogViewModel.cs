@@ -338,6 +338,7 @@ namespace seltevan.ViewModel
                 {
                     FileLogger.Instance.LogError(aggregateException.Message + " " +  inner.Message);
                 }
+                OnComplete(UPLOAD_STATUS.FAILURE, aggregateException.Message);
             }
         }
 
