@@ -368,7 +368,7 @@ namespace seltevan.Model
                 string jsonData = new JsonUtility(null).Serialize(tr, Newtonsoft.Json.Formatting.Indented);
 
                 // Result blocks the calling thread until the POST finishes; a failure surfaces as
-                // an AggregateException, which this catch does not handle.
+                // an AggregateException and is reported as a ticket not created.
                 bTicketRequestSuccess = new RESTAPI(
                         RESTAPI.RequestServiceTicketUrl,
                         HttpVerb.POST).PostTicketRequestAsync(jsonData).Result;
@@ -376,6 +376,10 @@ namespace seltevan.Model
             catch (ClientApplicationException e)
             {
                 FileLogger.Instance.LogError(e.Message);
+            }
+            catch (AggregateException e)
+            {
+                FileLogger.Instance.LogError(e.GetBaseException().Message);
             }
 
             return bTicketRequestSuccess;

@@ -441,6 +441,10 @@ namespace seltevan.ViewModel
             {
                 FileLogger.Instance.LogError(e.Message);
             }
+            catch (AggregateException e)
+            {
+                FileLogger.Instance.LogError(e.GetBaseException().Message);
+            }
 
             return ret;
         }
