@@ -21,7 +21,7 @@ public class AdvanceViewModel : NavigableViewModel
 {
     public const string Option1PropertyName = "Option1";
     public const string Option2PropertyName = "Option2";
-    public const string TelemetryCheckedPropertyName = "Send_Telemtry";
+    public const string TelemetryCheckedPropertyName = "IsTelemetryChecked";
 
     public const string IsBusyPropertyName = "IsBusy";
     public const string BusyTextPropertyName = "BusyText";
@@ -170,11 +170,11 @@ public class AdvanceViewModel : NavigableViewModel
             FileLogger.Instance.LogInfo(string.Format("Operation: {0}", operation));
             if (operation == "PostReboot")
             {
-                // The backing fields are written directly, so no PropertyChanged is raised and the
-                // bound UI does not see these values until some later notification.
+                // The busy flag and text go through their properties, so the busy overlay shows
+                // during the cleanup.
                 _canRunCleanupCommand = false;
-                _isBusy = true;
-                _busyText = "Postreboot cleanup, please wait...";
+                IsBusy = true;
+                BusyText = "Postreboot cleanup, please wait...";
                 // Network messages stay suppressed for the whole post-reboot cleanup and are
                 // re-enabled only after it returns; an exception from the task would leave them
                 // suppressed.
@@ -183,7 +183,7 @@ public class AdvanceViewModel : NavigableViewModel
                 // handler resumes on the UI context once it ends; the busy flag and cleanup gate
                 // are cleared only after that.
                 await Task.Factory.StartNew(PostrebootTask);
-                _isBusy = false;
+                IsBusy = false;
                 _canRunCleanupCommand = true;
                 NetworkMonitor.disableMsg = false;
             }
@@ -323,8 +323,8 @@ public class AdvanceViewModel : NavigableViewModel
     {
         _telemetryService.SendUserActionStream("Clean", "Advance page",
                                                OBJECT_TYPE.BUTTON);
-        // Disables the cleanup command until a dialog callback or the "No" branch re-enables it;
-        // after a confirmed cleanup it is never re-enabled here.
+        // Disables the cleanup command until a dialog callback, the "No" branch or an elevation
+        // that is not ready re-enables it; after a cleanup that runs it is never re-enabled here.
         _canRunCleanupCommand = false;
         await Task.Factory.StartNew(SoftwareCleanup);
     }
@@ -418,6 +418,11 @@ public class AdvanceViewModel : NavigableViewModel
             {
                 FileLogger.Instance.LogError(e.Message + " " + inert.Message);
             }
+        }
+        catch (Exception e)
+        {
+            wasGatherLogsSuccessful = false;
+            FileLogger.Instance.LogError(e.Message);
         }
 
         // Dialogs are shown only after the disposable list is released, so collectors are disposed
@@ -519,8 +524,7 @@ public class AdvanceViewModel : NavigableViewModel
 
             var selfElevationMgr = new SelfElevationMgr();
             // Cleanup proceeds in this process only when the elevation manager reports
-            // READY_ELEVATE; any other status ends the method without re-enabling the cleanup
-            // command.
+            // READY_ELEVATE; any other status re-enables the cleanup command.
             if (selfElevationMgr.ElevateSelf("-upgrade") == SelfElevationMgr.Status.READY_ELEVATE)
             {
                 // Has to wait until self elevation is finished
@@ -532,6 +536,14 @@ public class AdvanceViewModel : NavigableViewModel
                     advancedCleanupTemp.tcsTask.Wait();
                     FileLogger.Instance.LogInfo("Exit from StartCleanTask.");
                 }
+            }
+            else
+            {
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    _canRunCleanupCommand = true;
+                    CommandManager.InvalidateRequerySuggested();
+                });
             }
         }
     }
