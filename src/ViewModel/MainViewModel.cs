@@ -120,8 +120,7 @@ namespace seltevan.ViewModel
         private void HandleLogCollectionMessage(LockUIMessage message)
         {
             _lockNavigation = message.Locked;
-            // ShowRepairCommand is not refreshed here, so its enabled state updates only when WPF
-            // requeries on its own.
+            ShowRepairCommand.RaiseCanExecuteChanged();
             ShowGetStartedCommand.RaiseCanExecuteChanged();
             ShowAdvancedCommand.RaiseCanExecuteChanged();
             ShowExistingTicketsCommand.RaiseCanExecuteChanged();

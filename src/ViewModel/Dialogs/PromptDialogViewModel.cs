@@ -44,8 +44,8 @@ namespace seltevan.ViewModel.Dialogs
         }
 
         /// <summary>
-        /// SetResult throws if the source is already completed, so each instance can answer only
-        /// once.
+        /// TrySetResult keeps the first answer, so each instance answers only once and a later
+        /// press changes nothing.
         /// </summary>
         public RelayCommand YesCommand
         {
@@ -54,7 +54,7 @@ namespace seltevan.ViewModel.Dialogs
                 return _yesCommand
                     ?? (_yesCommand = new RelayCommand(() =>
                                           {
-                                              tcs.SetResult(true);
+                                              tcs.TrySetResult(true);
                                           }));
             }
 
@@ -70,7 +70,7 @@ namespace seltevan.ViewModel.Dialogs
                                              // Only No closes the dialog here; after Yes the
                                              // dialog stays open, leaving room for a progress view
                                              // to replace it.
-                                             tcs.SetResult(false);
+                                             tcs.TrySetResult(false);
                                              Messenger.Default.Send(new CloseDialogMessage());
                                          }));
             }
