@@ -258,13 +258,13 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void Dialogs_ConfirmWithoutACallbackReturnsTheAnswer()
+        public async Task Dialogs_ConfirmWithoutACallbackReturnsTheAnswer()
         {
             var token = new object();
             Messenger.Default.Register<MessageBoxNotificationWithAction<bool>>(token, m => m.Execute(true), true);
             try
             {
-                Assert.True(Get<IDialogService>().ShowMessage("Go on?", "Title", "Yes", "No", "Yes", null).Result);
+                Assert.True(await Get<IDialogService>().ShowMessage("Go on?", "Title", "Yes", "No", "Yes", null));
             }
             finally
             {
