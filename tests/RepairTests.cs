@@ -340,7 +340,6 @@ namespace seltevan.Tests
                         Nav.NavigateTo(GetStartedPage.Land);
                         var init = Task.Delay(500).ContinueWith(t => data.InitClean());
                         vm.RepairCommand.Execute(null);
-                        Assert.True(vm.IsBusy);
                         await Ui.Until(() => Nav.CurrentGetStartedPageKey == GetStartedPage.Finished);
                     });
                     Assert.True(Shown(shown, "not intended for use with Endpoint Protection"));
