@@ -161,7 +161,7 @@ namespace seltevan.Model
             if(!string.IsNullOrEmpty(token))
             {
                 DrabeRia.Libs.FileLogger.Instance.LogInfo("Unredeeming installation token for user.");
-                DrabeRia.Libs.RESTAPI api = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.KeystoneUnredeemUrl, (DrabeRia.Libs.HttpVerb)1);
+                DrabeRia.Libs.RESTAPI api = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.KeystoneUnredeemUrl, DrabeRia.Libs.HttpVerb.POST);
                 await api.UnredeemInstallationToken(token);
             }
         }
@@ -216,7 +216,7 @@ namespace seltevan.Model
                             errorHeader = "Installation Canceled";
                             errorMessage = @"User canceled the download of Draberia for Windows.";
 
-                            _telemetryService.SendUserActionStream("Cancel", "Advance page", (OBJECT_TYPE)14);
+                            _telemetryService.SendUserActionStream("Cancel", "Advance page", OBJECT_TYPE.reinstall_cancel_click);
 
                             break;
                         case ERROR.INSTALLATION_FAILURE:
@@ -231,7 +231,7 @@ namespace seltevan.Model
                     _dialogService.ShowError(errorMessage, errorHeader, "OK", 
                         () =>                       
                         {
-                            _telemetryService.SendUserActionStream("Ok", "Advance page", (OBJECT_TYPE)13);
+                            _telemetryService.SendUserActionStream("Ok", "Advance page", OBJECT_TYPE.reinstall_confirm_error);
 
                             FileLogger.Instance.LogError("Failed to reinstall Draberia for Windows.");
                         }).Wait();
@@ -319,7 +319,7 @@ namespace seltevan.Model
                      "Draberia Cleanup", "Ok", 
                     () => 
                     {
-                        _telemetryService.SendUserActionStream("Ok", "Advance page", (OBJECT_TYPE)4);
+                        _telemetryService.SendUserActionStream("Ok", "Advance page", OBJECT_TYPE.reboot_confirm_click);
 
                         // Makes the tool reopen on the advanced page after the reboot.
                         DrabeRia.Libs.ConfigData.FirstPage = "AdvancedViewModel";
@@ -332,7 +332,7 @@ namespace seltevan.Model
                      "Draberia Cleanup", "Ok", 
                     () => 
                     {
-                        _telemetryService.SendUserActionStream("Ok", "Advance page", (OBJECT_TYPE)11);
+                        _telemetryService.SendUserActionStream("Ok", "Advance page", OBJECT_TYPE.reboot_confirm_error);
 
                         DrabeRia.Libs.FileLogger.Instance.LogError("PreparePostReboot() fail!!!");
                     });

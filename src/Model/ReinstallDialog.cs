@@ -36,7 +36,7 @@ namespace seltevan.Model
                 {
                     if (confirmed)
                     {
-                        _telemetryService.SendUserActionStream("Yes", "Self-serve page", (OBJECT_TYPE)16);
+                        _telemetryService.SendUserActionStream("Yes", "Self-serve page", OBJECT_TYPE.prompt);
 
                         _progressDialogService.ShowProgressBar("Downloading\u00A0Draberia For Windows", 100);
                         // Runs synchronously inside the callback; failures set Status through the
@@ -45,7 +45,7 @@ namespace seltevan.Model
                     }
                     else
                     {
-                        _telemetryService.SendUserActionStream("No", "Self-serve page", (OBJECT_TYPE)16);
+                        _telemetryService.SendUserActionStream("No", "Self-serve page", OBJECT_TYPE.prompt);
                     }
                 });
 
@@ -73,7 +73,7 @@ namespace seltevan.Model
                     case ERROR.DOWNLOAD_ABORT:
                         FileLogger.Instance.LogError("User canceled download of Draberia for Windows");
 
-                        _telemetryService.SendUserActionStream("Cancel", "Self-serve page", (OBJECT_TYPE)16);
+                        _telemetryService.SendUserActionStream("Cancel", "Self-serve page", OBJECT_TYPE.prompt);
 
                         break;
                 }
@@ -85,7 +85,7 @@ namespace seltevan.Model
                         {
                             FileLogger.Instance.LogError("Failed to reinstall Draberia for Windows");
 
-                            _telemetryService.SendUserActionStream("Ok", "Self-serve page", (OBJECT_TYPE)15);
+                            _telemetryService.SendUserActionStream("Ok", "Self-serve page", OBJECT_TYPE.dialog);
                         });
                 }
 
