@@ -35,8 +35,6 @@ namespace seltevan
                     // A null value leaves the current content unchanged.
                     if (content == null) return;
 
-                    FlowDocument doc = new FlowDocument();
-                    TextRange range = new TextRange(doc.ContentStart, doc.ContentEnd);
                     using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(content)))
                     {
                         stream.Position = 0;

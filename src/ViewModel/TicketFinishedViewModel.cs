@@ -105,8 +105,7 @@ namespace seltevan.ViewModel
             {
                 // The login page opens through the shell in the default browser. Any exception
                 // from the launch is swallowed, so the command never throws into the UI.
-                ProcessStartInfo login = new ProcessStartInfo("https://account.example/en/login");
-                Process.Start(login);
+                Process.Start(new ProcessStartInfo("https://account.example/en/login"));
             }
             catch (System.Exception)
             {
