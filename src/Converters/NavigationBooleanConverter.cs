@@ -15,17 +15,17 @@ namespace seltevan.Converters
         {
             if (value != null && parameter != null)
             {
-                var valuetype1 = typeof(MainWindowPage);
-                var valuetype2 = typeof(MainViewPage);
-                var valuetype3 = typeof(GetStartedPage);
+                var mainWindowPageType = typeof(MainWindowPage);
+                var mainViewPageType = typeof(MainViewPage);
+                var getStartedPageType = typeof(GetStartedPage);
 
-                if (value.GetType() == valuetype1 && parameter.GetType() == valuetype1)
+                if (value.GetType() == mainWindowPageType && parameter.GetType() == mainWindowPageType)
                     return ((MainWindowPage)value == (MainWindowPage)parameter);
 
-                if (value.GetType() == valuetype2 && parameter.GetType() == valuetype2)
+                if (value.GetType() == mainViewPageType && parameter.GetType() == mainViewPageType)
                     return ((MainViewPage)value == (MainViewPage)parameter);
 
-                if (value.GetType() == valuetype3 && parameter.GetType() == valuetype3)
+                if (value.GetType() == getStartedPageType && parameter.GetType() == getStartedPageType)
                     return ((GetStartedPage)value == (GetStartedPage)parameter);
             }
             return false;

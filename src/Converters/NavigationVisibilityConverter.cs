@@ -18,29 +18,29 @@ namespace seltevan.Converters
         {
             if (value != null && parameter != null)
             {
-                var valuetype1 = typeof(MainWindowPage);
-                var valuetype2 = typeof(MainViewPage);
-                var valuetype3 = typeof(GetStartedPage);
-                var valuetype4 = typeof(ExistingTicketsPage);
-                var valuetype5 = typeof(AdvancedPage);
-                var valuetype6 = typeof(RepairPage);
+                var mainWindowPageType = typeof(MainWindowPage);
+                var mainViewPageType = typeof(MainViewPage);
+                var getStartedPageType = typeof(GetStartedPage);
+                var existingTicketsPageType = typeof(ExistingTicketsPage);
+                var advancedPageType = typeof(AdvancedPage);
+                var repairPageType = typeof(RepairPage);
 
-                if (value.GetType() == valuetype1 && parameter.GetType() == valuetype1)
+                if (value.GetType() == mainWindowPageType && parameter.GetType() == mainWindowPageType)
                     return ((MainWindowPage)value == (MainWindowPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
 
-                if (value.GetType() == valuetype6 && parameter.GetType() == valuetype6)
+                if (value.GetType() == repairPageType && parameter.GetType() == repairPageType)
                     return ((RepairPage)value == (RepairPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
 
-                if (value.GetType() == valuetype2 && parameter.GetType() == valuetype2)
+                if (value.GetType() == mainViewPageType && parameter.GetType() == mainViewPageType)
                     return ((MainViewPage)value == (MainViewPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
 
-                if (value.GetType() == valuetype3 && parameter.GetType() == valuetype3)
+                if (value.GetType() == getStartedPageType && parameter.GetType() == getStartedPageType)
                     return ((GetStartedPage)value == (GetStartedPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
 
-                if (value.GetType() == valuetype4 && parameter.GetType() == valuetype4)
+                if (value.GetType() == existingTicketsPageType && parameter.GetType() == existingTicketsPageType)
                     return ((ExistingTicketsPage)value == (ExistingTicketsPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
 
-                if (value.GetType() == valuetype5 && parameter.GetType() == valuetype5)
+                if (value.GetType() == advancedPageType && parameter.GetType() == advancedPageType)
                     return ((AdvancedPage)value == (AdvancedPage)parameter) ? Visibility.Visible : Visibility.Collapsed;
             }
             return Visibility.Collapsed;

@@ -9,7 +9,7 @@ namespace seltevan.Views
     /// </summary>
     class DialogMessage
     {
-        Window _Parent;
+        Window _parent;
         public DialogMessage()
         {
             Messenger.Default.Register<MessageBoxArgs>(this, (arg) => ShowDialog(arg));
@@ -24,71 +24,71 @@ namespace seltevan.Views
 
         bool ShowDialog(MessageBoxArgs arg)
         {
-            MessageBoxButton btn = MessageBoxButton.OK;
-            MessageBoxImage ico = MessageBoxImage.None;
-            MessageBoxResult result = MessageBoxResult.None;
+            MessageBoxButton buttons = MessageBoxButton.OK;
+            MessageBoxImage icon = MessageBoxImage.None;
+            MessageBoxResult defaultResult = MessageBoxResult.None;
 
             // Values not listed keep the defaults: OK button, no icon, no default result.
             switch (arg.Buttons)
             {
                 case MessageBoxButtonVM.OK:
-                    btn = MessageBoxButton.OK;
+                    buttons = MessageBoxButton.OK;
                     break;
                 case MessageBoxButtonVM.OKCancel:
-                    btn = MessageBoxButton.OKCancel;
+                    buttons = MessageBoxButton.OKCancel;
                     break;
                 case MessageBoxButtonVM.YesNo:
-                    btn = MessageBoxButton.YesNo;
+                    buttons = MessageBoxButton.YesNo;
                     break;
             }
 
             switch (arg.Icon)
             {
                 case MessageBoxImageVM.Error:
-                    ico = MessageBoxImage.Error;
+                    icon = MessageBoxImage.Error;
                     break;
                 case MessageBoxImageVM.Information:
-                    ico = MessageBoxImage.Information;
+                    icon = MessageBoxImage.Information;
                     break;
                 case MessageBoxImageVM.None:
-                    ico = MessageBoxImage.None;
+                    icon = MessageBoxImage.None;
                     break;
                 case MessageBoxImageVM.Question:
-                    ico = MessageBoxImage.Question;
+                    icon = MessageBoxImage.Question;
                     break;
             }
 
             switch (arg.DefaultResult)
             {
                 case MessageBoxResultVM.OK:
-                    result = MessageBoxResult.OK;
+                    defaultResult = MessageBoxResult.OK;
                     break;
                 case MessageBoxResultVM.Cancel:
-                    result = MessageBoxResult.Cancel;
+                    defaultResult = MessageBoxResult.Cancel;
                     break;
                 case MessageBoxResultVM.Yes:
-                    result = MessageBoxResult.Yes;
+                    defaultResult = MessageBoxResult.Yes;
                     break;
                 case MessageBoxResultVM.No:
-                    result = MessageBoxResult.No;
+                    defaultResult = MessageBoxResult.No;
                     break;
             }
 
-            bool Result = false;
+            bool accepted = false;
             // SetParentWindow must be called before any message arrives. Invoke is synchronous, so
-            // Result is set before it is returned.
-            _Parent.Dispatcher.Invoke(new System.Action(() =>
+            // accepted is set before it is returned.
+            _parent.Dispatcher.Invoke(new System.Action(() =>
             {
-                MessageBoxResult rst = MessageBox.Show(_Parent, arg.Message, arg.Title, btn, ico, result);
-                Result = (rst == MessageBoxResult.OK || rst == MessageBoxResult.Yes);
+                MessageBoxResult answer = MessageBox.Show(_parent, arg.Message, arg.Title, buttons, icon, defaultResult);
+                accepted = (answer == MessageBoxResult.OK || answer == MessageBoxResult.Yes);
             }));
 
-            return Result;
+            return accepted;
         }
 
         public void SetParentWindow(Window parent)
         {
-            _Parent = parent;
+            _parent = parent;
         }
         
     }

@@ -20,17 +20,13 @@ namespace seltevan.Views {
                 PropertyChangedCallback = (obj, e) => {
                     var richTextBox = (RichTextBox)obj;
 
-                    var xaml = GetDocumentContent(richTextBox);
+                    var rtf = GetDocumentContent(richTextBox);
                     // A null value leaves the current content as it is.
-                    if (xaml == null)
+                    if (rtf == null)
                         return;
-                    // doc and range are never used; the text is loaded straight into the box's
-                    // selection.
-                    var doc = new FlowDocument();
-                    var range = new TextRange(doc.ContentStart, doc.ContentEnd);
                     // The string is encoded as UTF-8 and read as RTF, so it must be valid RTF or
                     // Load throws.
-                    using (var stream = new MemoryStream( Encoding.UTF8.GetBytes(xaml) )) {
+                    using (var stream = new MemoryStream( Encoding.UTF8.GetBytes(rtf) )) {
                         stream.Position = 0;
                         // Selecting everything first makes Load replace the content instead of
                         // inserting at the caret.
