@@ -107,13 +107,13 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void GetLastestMB3Versions_StoresListedVersionsInConfig()
+        public void GetLatestMB3Versions_StoresListedVersionsInConfig()
         {
             Serve(server =>
             {
                 ConfigData.LatestMB3Controller = new Version(1, 2);
 
-                Get<IDataService>().GetLastestMB3Versions();
+                Get<IDataService>().GetLatestMB3Versions();
 
                 WaitFor(() => ConfigData.LatestMB3Database != null);
                 Assert.Equal(new Version(9, 8, 7, 6), ConfigData.LatestMB3Installer);

@@ -28,6 +28,6 @@ namespace seltevan.DesignTime
         public bool GetInstalledProductsCompleted() => true;
         public void WaitGetInstalledProducts() {}
         public bool SubmitRequestTicket(string name, string email, string subject, InstalledSoftware product, HelpTopic issue, string description) => true;
-        public void GetLastestMB3Versions() {}
+        public void GetLatestMB3Versions() {}
     }
 }

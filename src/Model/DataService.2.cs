@@ -235,7 +235,7 @@ namespace seltevan.Model
             }
         }
 
-        public void GetLastestMB3Versions()
+        public void GetLatestMB3Versions()
         {
 
             try

@@ -396,7 +396,7 @@ namespace seltevan.Model
             PopulateInstalledSoftwareList();
         }
 
-        public void GetLastestMB3Versions()
+        public void GetLatestMB3Versions()
         {
             try
             {

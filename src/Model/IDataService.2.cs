@@ -43,6 +43,6 @@ namespace seltevan.Model
 
         void QueryInstalledProducts();
 
-        void GetLastestMB3Versions();
+        void GetLatestMB3Versions();
     }
 }

@@ -21,7 +21,7 @@ namespace seltevan.Model
         void WaitGetInstalledProducts();
         bool SubmitRequestTicket(string name, string email, string subject, InstalledSoftware product, HelpTopic issue, string description);
 
-        void GetLastestMB3Versions();
+        void GetLatestMB3Versions();
 
     }
 }

@@ -38,7 +38,7 @@ namespace seltevan.ViewModel
             // in between would hit a null _telemetryService.
             NetworkMonitor.StartMonitor(NetworkChangeNotification);
             dataService.QueryInstalledProducts();
-            dataService.GetLastestMB3Versions();
+            dataService.GetLatestMB3Versions();
             _telemetryService = telemetryService;
 
             _telemetryService.SendClientStream(TRIGGER_TYPE.STARTED, "Main Windows");

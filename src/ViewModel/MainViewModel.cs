@@ -45,7 +45,7 @@ namespace seltevan.ViewModel
             ShowAdvancedCommand        = new RelayCommand(ExecuteShowAdvancedCommand, () => {
                 return !_lockNavigation;
             });
-            ShowExistingTicketsCommand = new RelayCommand(ExecuteShowExistingTicketsommand, () => {
+            ShowExistingTicketsCommand = new RelayCommand(ExecuteShowExistingTicketsCommand, () => {
                 return !_lockNavigation;
             });
             ShowGetStartedCommand      = new RelayCommand(ExecuteShowGetStartedCommand, () => {
@@ -57,7 +57,7 @@ namespace seltevan.ViewModel
 
             // Registration keeps this instance subscribed to lock messages; nothing in this class
             // unregisters it.
-            Messenger.Default.Register<LockUIMessage>(this, HandleLogCollectionMessage);
+            Messenger.Default.Register<LockUIMessage>(this, HandleLockUIMessage);
             Messenger.Default.Register<RepairPageMessage>(this, HandleRepairPageMessage);
 
             _existingTicketsVisibility = Visibility.Collapsed;
@@ -105,7 +105,7 @@ namespace seltevan.ViewModel
 
         public RelayCommand ShowExistingTicketsCommand { get; private set; }
 
-        private void ExecuteShowExistingTicketsommand()
+        private void ExecuteShowExistingTicketsCommand()
         {
             _navigationService.NavigateTo(MainViewPage.ExistingTickets);
         }
@@ -117,7 +117,7 @@ namespace seltevan.ViewModel
             _navigationService.NavigateTo(MainViewPage.About);
         }
 
-        private void HandleLogCollectionMessage(LockUIMessage message)
+        private void HandleLockUIMessage(LockUIMessage message)
         {
             _lockNavigation = message.Locked;
             ShowRepairCommand.RaiseCanExecuteChanged();
@@ -149,7 +149,7 @@ namespace seltevan.ViewModel
 
             // The latest-version lookup runs only on Windows 8 or later and is not awaited.
             if ( new TargetPlatform(null).GetSystemVersion() >= TargetPlatform.WINDOWS_VERSION.WINDOWS_8 )
-                _dataService.GetLastestMB3Versions();
+                _dataService.GetLatestMB3Versions();
           
             // If the clean library fails to initialise, the installed software cannot be checked,
             // so the app exits after showing an error.
