@@ -126,8 +126,8 @@ namespace seltevan.ViewModel
         }
         #endregion
 
-        #region EnabledFirewallFix Property
-        public const string EnabledFirewallFixPropertyName = @"EnabledFirewallFix";
+        #region EnableFirewallFix Property
+        public const string EnableFirewallFixPropertyName = @"EnableFirewallFix";
         bool _enableFirewallFix = false;
         public bool EnableFirewallFix
         {
@@ -249,12 +249,12 @@ namespace seltevan.ViewModel
         private void ExecuteOpenPublicDesktopCommand()
         {
             string publicDesktopDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-            ProcessStartInfo Info = new ProcessStartInfo();
-            Info.FileName = publicDesktopDir;
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.FileName = publicDesktopDir;
             // With UseShellExecute set, a folder path opens in the shell's file browser instead of
             // being run as a program.
-            Info.UseShellExecute = true;
-            Process.Start(Info);
+            startInfo.UseShellExecute = true;
+            Process.Start(startInfo);
         }
         #endregion
 
@@ -364,15 +364,15 @@ namespace seltevan.ViewModel
         {
             // Assigning the stored value back changes nothing, since the setter returns early when
             // the values are equal.
-            EnableTelemetry = (ConfigData.SendTelemetry);
+            EnableTelemetry = ConfigData.SendTelemetry;
 
-            string data = parameter as string;
-            if (data == null)
+            string operation = parameter as string;
+            if (operation == null)
                 return;
-            FileLogger.Instance.LogInfo(String.Format("Operation: {0}",data));
+            FileLogger.Instance.LogInfo(String.Format("Operation: {0}",operation));
             // "PostReboot" continues a cleanup after a restart and starts the reinstall; "Cleanup"
             // begins a cleanup in this instance.
-            if (data == "PostReboot")
+            if (operation == "PostReboot")
             {
                 Messenger.Default.Send(new LockUIMessage { Locked = true });
 
@@ -408,7 +408,7 @@ namespace seltevan.ViewModel
                 CleanCommand.RaiseCanExecuteChanged();
                 NetworkMonitor.disableMsg = false;
             }
-            else if (data == "Cleanup")
+            else if (operation == "Cleanup")
             {
                 await Task.Factory.StartNew(() =>
                 {
@@ -456,7 +456,7 @@ namespace seltevan.ViewModel
             {
                 // An empty list means no product is installed; the user is told so, and nothing is
                 // removed.
-                canDoCleanUp = list.Count == 0 ? false : true;
+                canDoCleanUp = list.Count != 0;
                 endpointAgent = list.Any(a => a.ProductId == 1024 && !string.IsNullOrEmpty(a.Version));
             });
            

@@ -56,14 +56,14 @@ namespace seltevan.ViewModel
         /// The constructor appends the file version. The result is used as the title whenever a
         /// given title is null or empty.
         /// </summary>
-        private readonly string _ProductName = "Draberia Support Tool Version ";
+        private readonly string _defaultTitle = "Draberia Support Tool Version ";
 
         public DialogService()
         {
             System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
             // Reads the version from the executing assembly's file on disk.
             System.Diagnostics.FileVersionInfo fileInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location);
-            _ProductName += fileInfo.FileVersion;
+            _defaultTitle += fileInfo.FileVersion;
         }
         private static GalaSoft.MvvmLight.Messaging.IMessenger Messenger = GalaSoft.MvvmLight.Messaging.Messenger.Default;
         public Task ShowError(Exception error, string title, string buttonText, Action afterHideCallback)
@@ -130,23 +130,23 @@ namespace seltevan.ViewModel
                         defaultResult = MessageBoxResultVM.No;
 
                     // Send message dialog       
-                    bool Response = false;
+                    bool response = false;
 
-                    // Messenger.Send calls recipients synchronously. Response holds the answer
+                    // Messenger.Send calls recipients synchronously. response holds the answer
                     // only if a recipient invokes the callback before Send returns; with no
                     // recipient it stays false.
                     Messenger.Send(new MessageBoxNotificationWithAction<bool>(new MessageBoxArgs
                     {
                         Buttons = buttonMessage,
                         Icon = MessageBoxImageVM.Question,
-                        Title = string.IsNullOrEmpty(title) ? _ProductName : title,
+                        Title = string.IsNullOrEmpty(title) ? _defaultTitle : title,
                         Message = message,
                         DefaultResult = defaultResult
-                    }, (result) => { Response =  result; }));
+                    }, (result) => { response =  result; }));
 
-                    afterHideCallback?.Invoke(Response);
+                    afterHideCallback?.Invoke(response);
 
-                    return Response;
+                    return response;
                 });
             }
 
@@ -166,7 +166,7 @@ namespace seltevan.ViewModel
             Messenger.Send<MessageBoxArgs>(new MessageBoxArgs() {
                 Buttons = btn,
                 Icon = icon,
-                Title = string.IsNullOrEmpty(title) ? _ProductName : title,
+                Title = string.IsNullOrEmpty(title) ? _defaultTitle : title,
                 Message = msg
             });
         }

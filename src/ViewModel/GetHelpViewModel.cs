@@ -67,11 +67,11 @@ namespace seltevan.ViewModel
                   QueryInstalledMB3Versions();
               }
 
-              HelpTopic faqTopics = parameter as HelpTopic;
+              HelpTopic topic = parameter as HelpTopic;
               // Assigns the field directly, so no SelectedTopic change notification is raised
               // before the list is rebuilt.
-              if (faqTopics == null) _selectedTopic = FaqList[0];
-              else _selectedTopic = faqTopics;
+              if (topic == null) _selectedTopic = FaqList[0];
+              else _selectedTopic = topic;
 
               HandleOnSelectionChange();
 
@@ -428,7 +428,7 @@ namespace seltevan.ViewModel
             _telemetryService.SendUserActionStream(SelectedLink.Url, "Self-serve page", OBJECT_TYPE.Link);
             if (SelectedLink.Url == "teldafen-clean")
             {
-                var RunMBCleanNotifier = new NotificationMessageAction<object>
+                var runMbCleanNotifier = new NotificationMessageAction<object>
                 (
                     this,
                     "Run mbclean",
@@ -438,13 +438,13 @@ namespace seltevan.ViewModel
                     }
                 );
 
-                Messenger.Default.Send(RunMBCleanNotifier);
+                Messenger.Default.Send(runMbCleanNotifier);
             }
             
             else if (SelectedLink.Url == "CreateTicket")
             {
 
-                var RunMBCleanNotifier = new NotificationMessageAction<object>
+                var createTicketNotifier = new NotificationMessageAction<object>
                 (
                     this,
                     "CreateTicket",
@@ -454,7 +454,7 @@ namespace seltevan.ViewModel
                     }
                 );
 
-                Messenger.Default.Send(RunMBCleanNotifier);
+                Messenger.Default.Send(createTicketNotifier);
             }
             else
             {

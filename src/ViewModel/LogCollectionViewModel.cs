@@ -51,9 +51,9 @@ namespace seltevan.ViewModel
         public const string LastStepNamePropertyName = "LastStepName";
         private string _lastStepName = "Upload Logs";
 
-        public LogCollectionViewModel(ILogCollectionService dataService, IMultiLevelNavigationService navigationService, IDialogService dialogService, ITelemetryService telemetryService)
+        public LogCollectionViewModel(ILogCollectionService logCollectionService, IMultiLevelNavigationService navigationService, IDialogService dialogService, ITelemetryService telemetryService)
         {
-            _logCollectionService = dataService;
+            _logCollectionService = logCollectionService;
             _dialogService = dialogService;
             _navigationService = navigationService;
             _telemetryService = telemetryService;
@@ -325,11 +325,11 @@ namespace seltevan.ViewModel
                         }
                         else
                         {
-                            var filePath = Path.GetDirectoryName(file);
-                            if (filePath != null)
+                            var folderPath = Path.GetDirectoryName(file);
+                            if (folderPath != null)
                                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
                                 {
-                                    FileName = filePath,
+                                    FileName = folderPath,
                                     UseShellExecute = true
                                 });
                             message = $"The seltania-grab-results.zip can be found in your temp dir:  \n\n{file}\n\nPlease provide this file to Draberia Support.";

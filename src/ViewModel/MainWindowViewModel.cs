@@ -14,7 +14,7 @@ namespace seltevan.ViewModel
         IMultiLevelNavigationService _navigationService;
         IDataService _dataService;
 
-        #region Title bind proeprty
+        #region Title bind property
         public const string TitlePropertyName = "Title";
         string _title = "Draberia Support Tool Version ";
         #endregion
@@ -34,10 +34,10 @@ namespace seltevan.ViewModel
 
             Messenger.Default.Register<ExitConfirmationMessage>(this, HandleExitConfirmationMessage);
 
-            FileVersionInfo version_info = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             // The title is built once from the executable's file version and raises no change
             // event.
-            _title += version_info.FileVersion;
+            _title += versionInfo.FileVersion;
         }
 
         #region Bind Properties

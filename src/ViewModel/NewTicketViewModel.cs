@@ -266,7 +266,7 @@ namespace seltevan.ViewModel
             }
             if (parameter != null)
             {
-                SelectedTopic = ((HelpTopic)parameter);
+                SelectedTopic = (HelpTopic)parameter;
             }
         }
     }

@@ -88,7 +88,7 @@ namespace seltevan.ViewModel
         }
         private bool CanExecuteCancelCommand(object parameter)
         {
-            return _canRunCancelCommand ? true : false;
+            return _canRunCancelCommand;
         }
 
     }

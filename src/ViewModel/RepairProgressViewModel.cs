@@ -21,7 +21,7 @@ namespace seltevan.ViewModel
 
 
         #region Properties
-        public const string ScanStepPropertyName = "ScanStepState";
+        public const string ScanStepStatePropertyName = "ScanStepState";
         private StepState _scanStepState;
         public StepState ScanStepState
         {
@@ -35,7 +35,7 @@ namespace seltevan.ViewModel
             }
         }
 
-        public const string SaveStepPropertyName = "SaveStepState";
+        public const string SaveStepStatePropertyName = "SaveStepState";
         private StepState _saveStepState;
         public StepState SaveStepState
         {
@@ -96,7 +96,7 @@ namespace seltevan.ViewModel
         /// </summary>
         public override async void OnNavigatedTo(object parameter = null)
         {
-            Action RepairAction;
+            Action repairAction;
             string strParam = null;
             RepairContext repairContext = null;
 
@@ -153,7 +153,7 @@ namespace seltevan.ViewModel
                     UpdateStepState = StepState.Pending;
                     FinishStepState = StepState.Pending;
 
-                    RepairAction = SoftwareRepair;
+                    repairAction = SoftwareRepair;
                     break;
 
                 // After a reboot log collection and cleanup are already done, so only the
@@ -164,7 +164,7 @@ namespace seltevan.ViewModel
                     UpdateStepState = StepState.Running;
                     FinishStepState = StepState.Pending;
 
-                    RepairAction = new Action(() =>
+                    repairAction = new Action(() =>
                     {
                         using (var disposableList = new DisposableList())
                         {
@@ -195,7 +195,7 @@ namespace seltevan.ViewModel
             // The UI is locked before the work starts and unlocked by the cleanup-ended or
             // reinstall-ended handler.
             Messenger.Default.Send(new LockUIMessage { Locked = true });
-            await System.Threading.Tasks.Task.Factory.StartNew(RepairAction);
+            await System.Threading.Tasks.Task.Factory.StartNew(repairAction);
             if(_repairContext.Operation == RepairOperation.PostReboot)
             {
                 // Set again only once the post-reboot reinstall task has fully finished.

@@ -62,7 +62,7 @@ namespace seltevan.ViewModel.Dialogs
         {
             get
             {
-                return _downloadMessage; ;
+                return _downloadMessage;
             }
 
             set
