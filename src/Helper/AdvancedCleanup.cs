@@ -59,7 +59,7 @@ namespace seltevan.Helper
 
         public override void DownloadProgress(DrabeRia.Libs.ProgressEventArgs args)
         {
-            progressDialog.UpdateProgessBar();
+            progressDialog.UpdateProgressBar();
         }
 
         public override void DownloadSuccess(DrabeRia.Libs.ProgressEventArgs args)

@@ -11,6 +11,6 @@ namespace seltevan.Helper
         Task ShowProgressDialog(string message, string title, Action<bool> afterHideCallback);
         void CloseProgressDialog();
         void ShowProgressBar(String message, int MaxRange);
-        void UpdateProgessBar();
+        void UpdateProgressBar();
     }
 }

@@ -6,7 +6,7 @@ namespace seltevan.Helpers
     public interface IProgressService
     {
         void ShowProgressBar(string message, int MaxRange);
-        void UpdateProgessBar();
+        void UpdateProgressBar();
         Task ShowProgressDialog(string message, string title, Action<bool> afterHideCallback);
         void CloseProgressDialog();
     }

@@ -39,7 +39,7 @@ namespace seltevan.Helpers
     public class ShowProgressBarArgs
     {
         /// <summary>
-        /// MaxRange is the count of steps that UpdateProgessBar adds one each; for example 100
+        /// MaxRange is the count of steps that UpdateProgressBar adds one each; for example 100
         /// steps fill the bar after 100 calls.
         /// </summary>
         public ShowProgressBarArgs(int maxRange, string message)

@@ -31,17 +31,17 @@ namespace seltevan.Helpers
         /// <summary>
         /// Step up Progress Bar's current value. Used in together with ShowProgressBar.
         /// </summary>
-        public void UpdateProgessBar()
+        public void UpdateProgressBar()
         {
             // The view model is resolved on the calling thread, and only the increment runs on the
             // UI thread.
-            var locator = ServiceLocator.Current.GetInstance<ProgressDialogViewModel>();
+            var progressDialog = ServiceLocator.Current.GetInstance<ProgressDialogViewModel>();
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 
                 // Each call adds exactly one step; the bar reaches its maximum only after MaxRange
                 // calls.
-                locator.CurrentProgress += 1D;
+                progressDialog.CurrentProgress += 1D;
             });
         }
 
@@ -59,7 +59,7 @@ namespace seltevan.Helpers
             Task dialog = Task.Factory.StartNew(() =>
             {
                 //Prompt dialog view model singleton
-                var locator = ServiceLocator.Current.GetInstance<PromptDialogViewModel>();
+                var promptDialog = ServiceLocator.Current.GetInstance<PromptDialogViewModel>();
 
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -67,7 +67,7 @@ namespace seltevan.Helpers
                 });
                 // Blocks until the dialog's view model completes its task source with the user's
                 // choice.
-                bool result = locator.tcs.Task.Result;
+                bool result = promptDialog.tcs.Task.Result;
                 // The callback runs on the worker thread, not the UI thread, and the returned task
                 // finishes only after it returns.
                 if (afterHideCallback != null)

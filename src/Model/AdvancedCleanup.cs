@@ -106,7 +106,7 @@ namespace seltevan.Model
 
         public override void DownloadProgress(DrabeRia.Libs.ProgressEventArgs args)
         {
-            _progressDialogService.UpdateProgessBar();
+            _progressDialogService.UpdateProgressBar();
         }
 
         public override void DownloadSuccess(DrabeRia.Libs.ProgressEventArgs args)
