@@ -111,11 +111,11 @@ namespace seltevan.Communication
                 FileLogger.Instance.LogInfo("Copying " + response.TempFile + " to " + response.SourceFile);
                 var downloadLocation = _pathWrapper.Combine(_tempDirectory, response.SourceFile);
                 var tryNumber = 1;
-                var tempPath = _pathWrapper.GetFileNameWithoutExtension(downloadLocation);
+                var fileNameWithoutExtension = _pathWrapper.GetFileNameWithoutExtension(downloadLocation);
                 var fileExtension = _pathWrapper.GetExtension(downloadLocation);
                 while (_fileWrapper.Exists(downloadLocation))
                 {
-                    downloadLocation = _pathWrapper.Combine(_tempDirectory, $"{tempPath}({tryNumber++}){fileExtension}");
+                    downloadLocation = _pathWrapper.Combine(_tempDirectory, $"{fileNameWithoutExtension}({tryNumber++}){fileExtension}");
                 }
                 FileLogger.Instance.LogInfo($"Let's get the file in the right spot File.Move({response.TempFile}, {downloadLocation})");
                 _fileWrapper.Move(response.TempFile, downloadLocation);
@@ -155,11 +155,11 @@ namespace seltevan.Communication
 
                     _fileWrapper.WriteAllBytes(tempFile, downloadedData);
 
-                    var newFilePatch = Path.ChangeExtension(tempFile, "exe");
+                    var newFilePath = Path.ChangeExtension(tempFile, "exe");
 
-                    File.Move(tempFile, newFilePatch);
+                    File.Move(tempFile, newFilePath);
 
-                    downloadData.SourceFile = newFilePatch;
+                    downloadData.SourceFile = newFilePath;
 
                     downloadData.BytesRead = downloadedData.Length;
                 }
@@ -177,38 +177,38 @@ namespace seltevan.Communication
         }
         public async Task<DownloadData> DownloadChunk(string url, CancellationToken cancelToken, IEnumerable<KeyValuePair<string, string>> headers)
         {
-            DownloadData dData = null;
+            DownloadData downloadData = null;
 
             // check if we have progressed in this step
             lock (_syncLock)
             {
                 if (_downloadProgress.ContainsKey(url))
                 {
-                    dData = _downloadProgress[url];
+                    downloadData = _downloadProgress[url];
                 }
             }
 
             // if file does not exist (we lost storage), start over
-            if (dData != null && !_fileWrapper.Exists(dData.TempFile))
+            if (downloadData != null && !_fileWrapper.Exists(downloadData.TempFile))
             {
-                dData = null;
+                downloadData = null;
                 lock (_syncLock)
                 {
                     _downloadProgress.Remove(url);
                 }
             }
 
-            if (dData == null)
+            if (downloadData == null)
             {
-                dData = await CallHead(url, headers);
+                downloadData = await CallHead(url, headers);
 
                 lock (_syncLock)
                 {
-                    _downloadProgress[url] = dData;
+                    _downloadProgress[url] = downloadData;
                 }
             }
 
-            dData.IsDownloading = true;
+            downloadData.IsDownloading = true;
 
             using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
@@ -216,8 +216,8 @@ namespace seltevan.Communication
                 AppendHeaders(requestMessage, headers);
 
                 var rangeHeader = new RangeHeaderValue(
-                    from: dData.BytesRead,
-                    to: dData.BytesRead + _kbBufferSize - 1
+                    from: downloadData.BytesRead,
+                    to: downloadData.BytesRead + _kbBufferSize - 1
                 );
 
                 requestMessage.Headers.Range = rangeHeader;
@@ -227,14 +227,14 @@ namespace seltevan.Communication
                     var responseMessage = await _client.SendAsync(requestMessage, cancelToken);
                     await responseMessage.EnsureSuccessStatusCodeAndReadBody();
 
-                    if (string.IsNullOrEmpty(dData.TempFile))
+                    if (string.IsNullOrEmpty(downloadData.TempFile))
                     {
-                        dData.TempFile = GenerateNewFileName();
-                        FileLogger.Instance.LogDebug("Partial download started destination file:" + dData.TempFile);
+                        downloadData.TempFile = GenerateNewFileName();
+                        FileLogger.Instance.LogDebug("Partial download started destination file:" + downloadData.TempFile);
                     }
 
                     // try to find a file we can download to; any given file might not be locked by another process
-                    var output = FindAFileToWriteTo(dData.TempFile, _chunkTries);
+                    var output = FindAFileToWriteTo(downloadData.TempFile, _chunkTries);
 
                     // we have to throw and try again later
                     if (output.Value == null)
@@ -247,9 +247,9 @@ namespace seltevan.Communication
                         throw new System.IO.IOException("Unable to find a file to write the download to, try again later");
                     }
 
-                    FileLogger.Instance.LogDebug("Compare expected download target " + dData.TempFile + " with assigned " + output.Key);
+                    FileLogger.Instance.LogDebug("Compare expected download target " + downloadData.TempFile + " with assigned " + output.Key);
                     // if the TempFile is not the same as what was retured - then there was a failure
-                    if (string.Compare(dData.TempFile, output.Key, StringComparison.InvariantCultureIgnoreCase) != 0 && dData.BytesRead > 0)
+                    if (string.Compare(downloadData.TempFile, output.Key, StringComparison.InvariantCultureIgnoreCase) != 0 && downloadData.BytesRead > 0)
                     {
                         FileLogger.Instance.LogWarning("Download file was locked during download, start over");
 
@@ -260,14 +260,14 @@ namespace seltevan.Communication
                         return  new DownloadData();
                     }
 
-                    dData.TempFile = output.Key;
+                    downloadData.TempFile = output.Key;
 
                     using (output.Value)
                     using (var responseStream = await responseMessage.Content.ReadAsStreamAsync())
                     {
                         var buffer = new byte[_kbBufferSize];
                         var read = responseStream.Read(buffer, 0, buffer.Length);
-                        dData.BytesRead += read;
+                        downloadData.BytesRead += read;
                         output.Value.BaseStream.Seek(0, System.IO.SeekOrigin.End);
                         output.Value.BaseStream.Write(buffer, 0, read);
                     }
@@ -285,22 +285,22 @@ namespace seltevan.Communication
 
             lock (_syncLock)
             {
-                if (!_downloadProgress.ContainsKey(url) && dData.BytesRead < dData.TotalBytes)
-                    _downloadProgress.Add(url, dData);
+                if (!_downloadProgress.ContainsKey(url) && downloadData.BytesRead < downloadData.TotalBytes)
+                    _downloadProgress.Add(url, downloadData);
 
-                else if (_downloadProgress.ContainsKey(url) && dData.BytesRead == dData.TotalBytes)
+                else if (_downloadProgress.ContainsKey(url) && downloadData.BytesRead == downloadData.TotalBytes)
                 {
-                    dData.IsDownloadComplete = true;
+                    downloadData.IsDownloadComplete = true;
                     _downloadProgress.Remove(url);
                 }
-                else if (_downloadProgress.ContainsKey(url) && dData.BytesRead > dData.TotalBytes)
+                else if (_downloadProgress.ContainsKey(url) && downloadData.BytesRead > downloadData.TotalBytes)
                 {
                     FileLogger.Instance.LogWarning(string.Format("Something went wrong during file download; bytes read: {0} exceeds "
-                        + "the total number of bytes expected: {1}.", dData.BytesRead, dData.TotalBytes));
+                        + "the total number of bytes expected: {1}.", downloadData.BytesRead, downloadData.TotalBytes));
                     // Clear out the file that we downloaded with an error
-                    if (_fileWrapper.Exists(dData.TempFile))
+                    if (_fileWrapper.Exists(downloadData.TempFile))
                     {
-                        _fileWrapper.Delete(dData.TempFile);
+                        _fileWrapper.Delete(downloadData.TempFile);
                     }
                     lock (_syncLock)
                     {
@@ -311,7 +311,7 @@ namespace seltevan.Communication
                 }
             }
 
-            return dData;
+            return downloadData;
         }
 
         /// <summary>

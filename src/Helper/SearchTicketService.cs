@@ -23,28 +23,28 @@ namespace seltevan.Helper
             // signal, and any other exception is reported as a failure.
             try
             {
-                RESTAPI mb_rest = new RESTAPI(RESTAPI.RequestServiceTicketUrl, HttpVerb.Get);
-                string result = await mb_rest.QueryTicketByIDAndEmail(ticketId, email);
+                RESTAPI restApi = new RESTAPI(RESTAPI.RequestServiceTicketUrl, HttpVerb.Get);
+                string result = await restApi.QueryTicketByIDAndEmail(ticketId, email);
                 
                 if (!string.IsNullOrEmpty(result))
                 {
-                    var converter = new JsonUtility();
-                    var JObject = converter.Deserialize<TicketResponse>(result);
+                    var jsonUtil = new JsonUtility();
+                    var jsonResponse = jsonUtil.Deserialize<TicketResponse>(result);
 
                     // Any status other than "OK" is reported as an exceeded query limit, and the
                     // tickets list is passed on as received.
-                    if (JObject.status != "OK")
+                    if (jsonResponse.status != "OK")
                     {
-                        callback(JObject.tickets, SEARCH_STATUS.EXCEED_LIMIT); // Exceed query limit
+                        callback(jsonResponse.tickets, SEARCH_STATUS.EXCEED_LIMIT); // Exceed query limit
                     }
-                    else if (JObject.tickets.Count == 0)
+                    else if (jsonResponse.tickets.Count == 0)
                     {
                         // A successful reply with no tickets is treated as a failed search.
                         callback(null, SEARCH_STATUS.FAILURE);
                     }
                     else
                     {
-                        callback(JObject.tickets, SEARCH_STATUS.SUCCESS);
+                        callback(jsonResponse.tickets, SEARCH_STATUS.SUCCESS);
                     }
                 }
                 else

@@ -167,7 +167,7 @@ namespace seltevan.Helper
 
                     if (!PostTask.Result)
                     {
-                        DrabeRia.Libs.FileLogger.Instance.LogError(string.Format("Failed to send AppLog Stream to server."));
+                        DrabeRia.Libs.FileLogger.Instance.LogError("Failed to send AppLog Stream to server.");
                     }
                 }
                 catch (DrabeRia.Libs.ClientApplicationException ex)

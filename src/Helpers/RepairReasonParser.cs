@@ -20,11 +20,11 @@ namespace seltevan.Helpers
                 }
                 if (!string.IsNullOrEmpty(jsonString))
                 {
-                    JObject rrSections = JObject.Parse(jsonString);
-                    if (rrSections["repairReasonList"] != null)
+                    JObject cleanJson = JObject.Parse(jsonString);
+                    if (cleanJson["repairReasonList"] != null)
                     {
-                        RepairReasonString[] rrsArr = rrSections["repairReasonList"].ToObject<RepairReasonString[]>();
-                        RepairReasonStrings.AddRange(rrsArr);
+                        RepairReasonString[] repairReasons = cleanJson["repairReasonList"].ToObject<RepairReasonString[]>();
+                        RepairReasonStrings.AddRange(repairReasons);
                     }
                 }
             }

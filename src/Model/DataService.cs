@@ -110,10 +110,10 @@ namespace seltevan.Model
         {
             // The EULA file is looked up next to the running executable, not the working
             // directory.
-            string exePath = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName) + "\\Draberia EULA.rtf";
+            string eulaPath = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName) + "\\Draberia EULA.rtf";
             try
             {
-                return File.ReadAllText(exePath);
+                return File.ReadAllText(eulaPath);
             }
             catch (Exception)
             {
@@ -324,7 +324,7 @@ namespace seltevan.Model
             {
                 // issue_type is computed but the ticket uses issue.Value as its issue type.
                 string issue_type = issue.Name.Replace(" ", "_");
-                TicketRequest tr = new TicketRequest()
+                TicketRequest ticketRequest = new TicketRequest()
                 {
                     group_id = DrabeRia.Libs.ConfigData.GroupId,
                     email = Email,
@@ -338,10 +338,10 @@ namespace seltevan.Model
                     }
                 };
 
-                using (MbCheckFactory browser = new MbCheckFactory())
+                using (MbCheckFactory check = new MbCheckFactory())
                 {
                     WindowsOSInformation winOSInfo = new WindowsOSInformation();
-                    browser.GetLogOnWIndowsOSInfo(winOSInfo);
+                    check.GetLogOnWIndowsOSInfo(winOSInfo);
 
                     string os = "os_version_";
 
@@ -364,10 +364,10 @@ namespace seltevan.Model
                         os += "na";
 
                     // Lower-cased so a match on "XP" or "Vista" becomes "xp" or "vista".
-                    tr.fieldItem.OSVersion = os.ToLower();
+                    ticketRequest.fieldItem.OSVersion = os.ToLower();
                 }
 
-                string jsonData = new JsonUtility(null).Serialize(tr, Newtonsoft.Json.Formatting.Indented);
+                string jsonData = new JsonUtility(null).Serialize(ticketRequest, Newtonsoft.Json.Formatting.Indented);
 
                 // Result blocks the calling thread until the POST finishes; a failure surfaces as
                 // an AggregateException and is reported as a ticket not created.
@@ -470,8 +470,8 @@ namespace seltevan.Model
                 {
                     // The native array is walked by address: entry i starts at base + structSize *
                     // i, for example 3 entries of 40 bytes sit at offsets 0, 40 and 80.
-                    IntPtr pSpecies = new IntPtr((list.pInstalledSoftware.ToInt64()) + (structSize * i));
-                    INSTALLED_SOFTWARE data = (INSTALLED_SOFTWARE)System.Runtime.InteropServices.Marshal.PtrToStructure(pSpecies, typeof(INSTALLED_SOFTWARE));
+                    IntPtr pEntry = new IntPtr((list.pInstalledSoftware.ToInt64()) + (structSize * i));
+                    INSTALLED_SOFTWARE data = (INSTALLED_SOFTWARE)System.Runtime.InteropServices.Marshal.PtrToStructure(pEntry, typeof(INSTALLED_SOFTWARE));
                     InstalledSoftware item = new InstalledSoftware();
                     item.Name = data.DisplayName;
                     item.Version = data.Version;
@@ -480,7 +480,7 @@ namespace seltevan.Model
                     _installedSoftware.Add(item);
                     // Each entry's marshalled fields are freed after copying, before the array
                     // block itself is freed below.
-                    System.Runtime.InteropServices.Marshal.DestroyStructure(pSpecies, typeof(INSTALLED_SOFTWARE));
+                    System.Runtime.InteropServices.Marshal.DestroyStructure(pEntry, typeof(INSTALLED_SOFTWARE));
                 }
                 // The array is freed only when the native call succeeded and returned a non-null
                 // pointer.

@@ -16,7 +16,7 @@ namespace seltevan.Model
     {
         public void GatherLogs(bool shouldUpload, Action<LogCollectionStep, LogCollectionStatus, string> callback, CancellationTokenSource tokenSource)
         {
-            string lfp = "";
+            string logFilePath = "";
             LogCollectionStep operation = LogCollectionStep.Collection;
             tokenSource = tokenSource ?? new CancellationTokenSource();
 
@@ -32,14 +32,14 @@ namespace seltevan.Model
                 {
                     List<Task> awaitableTasks = new List<Task>();
                     operation = LogCollectionStep.Collection;
-                    callback(operation, LogCollectionStatus.Started, lfp);
+                    callback(operation, LogCollectionStatus.Started, logFilePath);
                     stopwatch.Start();
 
                     // wait listener created in the user context to kill notification app.
                     if (shouldUpload)
                     {
-                        SendMbCheckJson send_mbcheck = new SendMbCheckJson(tokenSource);
-                        awaitableTasks.Add(send_mbcheck.LaunchSendTask());
+                        SendMbCheckJson sendMbCheck = new SendMbCheckJson(tokenSource);
+                        awaitableTasks.Add(sendMbCheck.LaunchSendTask());
                     }
 
                     // Collect mbCheck Json and log - group 1.
@@ -70,11 +70,11 @@ namespace seltevan.Model
                     
                     // Reported as success even after a timeout, because later steps can still go
                     // on with partial logs.
-                    callback(operation, LogCollectionStatus.Success, lfp);
+                    callback(operation, LogCollectionStatus.Success, logFilePath);
 
                     // Collect FRST logs - group 2.
                     operation = LogCollectionStep.Tool;
-                    callback(operation, LogCollectionStatus.Started, lfp);
+                    callback(operation, LogCollectionStatus.Started, logFilePath);
 
                     // Restart resets the stopwatch, so each elapsed time is that step's own.
                     stopwatch.Restart();
@@ -88,13 +88,13 @@ namespace seltevan.Model
                     stopwatch.Stop();
                     elapsed = stopwatch.Elapsed;
                     FileLogger.Instance.LogInfo(string.Format("Collecting log files(FRST) took {0:G}.", elapsed));
-                    callback(operation, LogCollectionStatus.Success, lfp);
+                    callback(operation, LogCollectionStatus.Success, logFilePath);
 
                     // Collect mbGrab Logs - group 3.
                     operation = LogCollectionStep.Compression;
-                    callback(operation, LogCollectionStatus.Started, lfp);
+                    callback(operation, LogCollectionStatus.Started, logFilePath);
 
-                    string grab_log_fn = string.Empty;
+                    string grabFileName = string.Empty;
                     stopwatch.Restart();
                     var collectMbgrabLogs = disposableList.Add(new CollectMbgrabLogs());
                     collectMbgrabLogs.CollectLogs(tokenSource);
@@ -105,32 +105,32 @@ namespace seltevan.Model
                     if (!isCompleted)
                     {
                         FileLogger.Instance.LogWarning("Log files (mbgrab) was not collected completely due to a timeout.");
-                        callback(operation, LogCollectionStatus.Failure, lfp);
+                        callback(operation, LogCollectionStatus.Failure, logFilePath);
                         return;
                     }
                     stopwatch.Stop();
-                    grab_log_fn = collectMbgrabLogs.GrabFileName;
-                    lfp = grab_log_fn;
-                    if (string.IsNullOrEmpty(grab_log_fn))
+                    grabFileName = collectMbgrabLogs.GrabFileName;
+                    logFilePath = grabFileName;
+                    if (string.IsNullOrEmpty(grabFileName))
                     {
                         FileLogger.Instance.LogWarning("Log files (mbgrab) was not collected completely due to an error.");
-                        callback(operation, LogCollectionStatus.Failure, lfp);
+                        callback(operation, LogCollectionStatus.Failure, logFilePath);
                         return;
                     }
                     elapsed = stopwatch.Elapsed;
                     FileLogger.Instance.LogInfo(string.Format("Collecting log file(mbgrab) took {0:G}.", elapsed));
-                    callback(operation, LogCollectionStatus.Success, lfp);
+                    callback(operation, LogCollectionStatus.Success, logFilePath);
 
                     // Upload mbGrab file - group 4.
                     operation = LogCollectionStep.Upload;
-                    callback(operation, LogCollectionStatus.Started, lfp);
+                    callback(operation, LogCollectionStatus.Started, logFilePath);
 
                     if (shouldUpload)
                     {
                         // Start a log upload task to the Ticket Request Service(API)
                         stopwatch.Restart();
                         var uploadLogTask = new UploadLogs();
-                        uploadLogTask.UploadLog(grab_log_fn, true, tokenSource);
+                        uploadLogTask.UploadLog(grabFileName, true, tokenSource);
                         // The upload is bounded by its own separate timeout.
                         bool isSendingFinishedOnTime = uploadLogTask.tcsTask.Wait(Convert.ToInt32(sendLogTimeout.TotalMilliseconds), tokenSource.Token);
                         stopwatch.Stop();
@@ -156,10 +156,10 @@ namespace seltevan.Model
                                     logStatus = LogCollectionStatus.UploadExceeded;
                                 }
 
-                                callback(operation, logStatus, grab_log_fn);
+                                callback(operation, logStatus, grabFileName);
                             }
                             else
-                                callback(operation, LogCollectionStatus.Failure, lfp);
+                                callback(operation, LogCollectionStatus.Failure, logFilePath);
                         }
                         else
                         {
@@ -171,18 +171,18 @@ namespace seltevan.Model
                             uploadLogTask.HandleSendingLogFilesTimeout();
                             // Wait until we get the response file back from the server.
                             uploadLogTask.tcsTask.Wait();
-                            MoveFileToDesktop(grab_log_fn);
-                            callback(operation, LogCollectionStatus.Failure, lfp);
+                            MoveFileToDesktop(grabFileName);
+                            callback(operation, LogCollectionStatus.Failure, logFilePath);
                         }
                     }
                     else
                     {
                         // Without upload, the step's outcome depends only on copying the zip to
                         // the desktop.
-                        if (!MoveFileToDesktop(grab_log_fn))
-                            callback(operation, LogCollectionStatus.Failure, lfp);
+                        if (!MoveFileToDesktop(grabFileName))
+                            callback(operation, LogCollectionStatus.Failure, logFilePath);
                         else
-                            callback(operation, LogCollectionStatus.Success, lfp);
+                            callback(operation, LogCollectionStatus.Success, logFilePath);
 
                     }
                 } // end of DisposableList 
@@ -190,7 +190,7 @@ namespace seltevan.Model
             catch (OperationCanceledException ex)
             {
                 FileLogger.Instance.LogInfo(ex.Message);
-                callback(operation, LogCollectionStatus.Canceled, lfp);
+                callback(operation, LogCollectionStatus.Canceled, logFilePath);
             }
             catch (AggregateException e)
             {
@@ -199,7 +199,7 @@ namespace seltevan.Model
                 {
                     FileLogger.Instance.LogError(e.Message + " " + ie.Message);
                 }
-                callback(operation, LogCollectionStatus.Failure, lfp);
+                callback(operation, LogCollectionStatus.Failure, logFilePath);
             }
         }
 
@@ -212,7 +212,7 @@ namespace seltevan.Model
                 var destDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
                 if (!Directory.Exists(destDir))
                 {
-                    FileLogger.Instance.LogWarning(string.Format("Desktop folder doesn't exist."));
+                    FileLogger.Instance.LogWarning("Desktop folder doesn't exist.");
                     return false;
                 }
                 var filename = Path.GetFileName(path);

@@ -56,7 +56,7 @@ namespace seltevan.Model
                     var collectMbChkLogs = disposableList.Add(new CollectMbchecklogs());
                     // No token is passed, so this collection cannot be canceled.
                     collectMbChkLogs.CollectLogs(null);
-                    TimeSpan remainingTimeForPreviousStep = collectLogTimeout;
+                    TimeSpan remainingTimeFromPreviousStep = collectLogTimeout;
                     bool isCompleted = collectMbChkLogs.tcsTask.Wait(Convert.ToInt32(collectLogTimeout.TotalMilliseconds));
                     stopwatch.Stop();
                     elapsed = stopwatch.Elapsed;
@@ -65,7 +65,7 @@ namespace seltevan.Model
                         FileLogger.Instance.LogInfo(string.Format("Collecting log file(mbCheck) took {0:G}.", elapsed));
                         // The remainder is only used after success; after a timeout mbgrab gets
                         // the full limit again.
-                        remainingTimeForPreviousStep = collectLogTimeout - elapsed;
+                        remainingTimeFromPreviousStep = collectLogTimeout - elapsed;
                     }
                     else
                     {
@@ -76,7 +76,7 @@ namespace seltevan.Model
                     stopwatch.Restart();
                     var collectMbgrabLogs = disposableList.Add(new CollectMbgrabLogs());
                     collectMbgrabLogs.StoreLogs(null);
-                    isCompleted = collectMbgrabLogs.tcsTask.Wait(Convert.ToInt32(remainingTimeForPreviousStep.TotalMilliseconds));
+                    isCompleted = collectMbgrabLogs.tcsTask.Wait(Convert.ToInt32(remainingTimeFromPreviousStep.TotalMilliseconds));
                     stopwatch.Stop();
                     elapsed = stopwatch.Elapsed;
                     if (isCompleted)
@@ -225,8 +225,7 @@ namespace seltevan.Model
         {
             if (e != null && e.Success)
             {
-                string text = string.Format("{0} is sent to duckworth server dw_id:{1}.", e.FileName, e.DuckworthId);
-                FileLogger.Instance.LogInfo(text);
+                FileLogger.Instance.LogInfo(string.Format("{0} is sent to duckworth server dw_id:{1}.", e.FileName, e.DuckworthId));
                 tcs.SetResult(true);
                 // After a successful upload the group id is cleared so a later ticket does not
                 // reuse it.
@@ -238,15 +237,13 @@ namespace seltevan.Model
             }
             else if (e != null && e.Reason == @"NoTicketInfo")
             {
-                string text = string.Format("Failed to upload {0} to the server.", e.FileName);
-                FileLogger.Instance.LogError(text);
+                FileLogger.Instance.LogError(string.Format("Failed to upload {0} to the server.", e.FileName));
                 tcs.SetResult(false);
                 return;
             }
             else if(e != null)
             {
-                string text = string.Format("Failed to upload {0} to the server. Copying file to the desktop.", e.FileName);
-                FileLogger.Instance.LogError(text);
+                FileLogger.Instance.LogError(string.Format("Failed to upload {0} to the server. Copying file to the desktop.", e.FileName));
                 MoveLogToDesktop(e.FileName);
                 tcs.SetResult(false);
                 return;

@@ -117,8 +117,8 @@ namespace seltevan.Model
                 CreateStreams();
                 try
                 {
-                    IMultiLevelNavigationService NavSvcObj = CommonServiceLocator.ServiceLocator.Current.GetInstance<IMultiLevelNavigationService>(); // singleton reference
-                    Header.SetLocation(NavSvcObj.CurrentViewModel.ToString()); // set requestor's current state ie "ScanPage"
+                    IMultiLevelNavigationService navigationService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IMultiLevelNavigationService>(); // singleton reference
+                    Header.SetLocation(navigationService.CurrentViewModel.ToString()); // set requestor's current state ie "ScanPage"
                     Header.SetCurrentTime();                   // set timestamp of the Client's request
 
                     // set log info
@@ -132,7 +132,7 @@ namespace seltevan.Model
                     bool result = restApi.PostTelemetryAsync(json).Result;
                     if (!result)
                     {
-                        FileLogger.Instance.LogError(string.Format("Failed to send AppLog Stream to server."));
+                        FileLogger.Instance.LogError("Failed to send AppLog Stream to server.");
                     }
                 }
                 catch (ClientApplicationException clientAppException)

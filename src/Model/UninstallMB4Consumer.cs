@@ -82,18 +82,18 @@ namespace seltevan.Model
             // using the InstallLocation ValueName
             var hklm32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
             var hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            string uninstallString = null;
+            string installLocation = null;
             try
             {
-                uninstallString = GetUninstallStringFromHiveKey(hklm64);
-                if (!String.IsNullOrEmpty(uninstallString))
+                installLocation = GetInstallLocationFromHiveKey(hklm64);
+                if (!String.IsNullOrEmpty(installLocation))
                 {
-                    return uninstallString;
+                    return installLocation;
                 }
-                uninstallString = GetUninstallStringFromHiveKey(hklm32);
-                if (!String.IsNullOrEmpty(uninstallString))
+                installLocation = GetInstallLocationFromHiveKey(hklm32);
+                if (!String.IsNullOrEmpty(installLocation))
                 {
-                    return uninstallString;
+                    return installLocation;
                 }
                 var programFilesPath = Environment.GetEnvironmentVariable("ProgramFiles");
                 if (String.IsNullOrEmpty(programFilesPath)) { programFilesPath = "C:\\Program Files"; }
@@ -109,18 +109,18 @@ namespace seltevan.Model
                 hklm64.Dispose();
             }
 
-            return uninstallString;
+            return installLocation;
         }
 
-        private static string GetUninstallStringFromHiveKey(RegistryKey hiveKey)
+        private static string GetInstallLocationFromHiveKey(RegistryKey hiveKey)
         {
             using (var registryKey = hiveKey.OpenSubKey(ConsumerUninstallKey))
             if (registryKey != null)
             {
-                var uninstallString = Convert.ToString(registryKey.GetValue(InstallLocationValueName));
-                if (!String.IsNullOrEmpty(uninstallString))
+                var installLocation = Convert.ToString(registryKey.GetValue(InstallLocationValueName));
+                if (!String.IsNullOrEmpty(installLocation))
                 {
-                    return uninstallString;
+                    return installLocation;
                 }
             }
             return null;
