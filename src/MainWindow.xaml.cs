@@ -21,7 +21,7 @@ namespace seltevan
         /// call runs.
         /// </summary>
         private bool mNeedsConfirm;
-        private seltevan.Views.DialogMessage  mbgBox;
+        private seltevan.Views.DialogMessage  mDialogMessage;
         private seltevan.Views.ChildWindowView m_childWindowView;
         
         public MainWindow()
@@ -39,8 +39,8 @@ namespace seltevan
             // handler: main window view model is assigned or changed
             this.Frame.DataContextChanged += (s, e) => UpdateFrameDataContext();
             
-            mbgBox = new seltevan.Views.DialogMessage();
-            mbgBox.SetParentWindow(this);
+            mDialogMessage = new seltevan.Views.DialogMessage();
+            mDialogMessage.SetParentWindow(this);
 
             // the child window view is not created until the mainwindow is loaded.
             this.Loaded += (s, e) => m_childWindowView = new seltevan.Views.ChildWindowView(this);
@@ -78,9 +78,9 @@ namespace seltevan
         /// </summary>
         private void UpdateFrameDataContext()
         {
-            Page p = this.Frame.Content as Page;
-            if (p != null)
-                p.DataContext = this.Frame.DataContext;
+            Page page = this.Frame.Content as Page;
+            if (page != null)
+                page.DataContext = this.Frame.DataContext;
         }
 
 

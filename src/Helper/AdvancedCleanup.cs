@@ -17,7 +17,7 @@ namespace seltevan.Helper
         {
             // The caller must be an AdvanceViewModel. Otherwise vm is null and the first access to
             // it throws.
-            vm = (ViewModel.AdvanceViewModel)((parent as ViewModel.AdvanceViewModel));
+            vm = parent as ViewModel.AdvanceViewModel;
             mbclean = new DrabeRia.Libs.MbCleanFactory();
             // Assigning MbCleanup subscribes this object to the factory, so the overrides below
             // start receiving its events. Dispose undoes this.

@@ -39,8 +39,8 @@ namespace seltevan.Helper
         {
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
-                var locator = ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>();
-                locator.NavigateTo<EndViewModel>(Msg);
+                var navService = ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>();
+                navService.NavigateTo<EndViewModel>(Msg);
             });
         }
 

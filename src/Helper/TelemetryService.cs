@@ -78,14 +78,14 @@ namespace seltevan.Helper
                         await DrabeRia.Libs.NetworkMonitor.WaitForNetworkAvailable();
                     }
 
-                    var JsonBuilder = new DrabeRia.Libs.JsonUtility();
-                    string PostJSON = JsonBuilder.Serialize(ClientStream, Newtonsoft.Json.Formatting.Indented);
-                    var mb_rest = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostClientStreamUrl, DrabeRia.Libs.HttpVerb.Post);
-                    var PostTask = mb_rest.PostTelemetryAsync(PostJSON);
+                    var jsonUtil = new DrabeRia.Libs.JsonUtility();
+                    string json = jsonUtil.Serialize(ClientStream, Newtonsoft.Json.Formatting.Indented);
+                    var restApi = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostClientStreamUrl, DrabeRia.Libs.HttpVerb.Post);
+                    var postTask = restApi.PostTelemetryAsync(json);
 
                     // Blocks this worker thread until the post finishes; a false result is only
                     // logged.
-                    if (!PostTask.Result)
+                    if (!postTask.Result)
                     {
                         DrabeRia.Libs.FileLogger.Instance.LogError(string.Format("Failed to send Client Stream ({0}) to server.", Trigger));
                     }
@@ -123,12 +123,12 @@ namespace seltevan.Helper
                     Caller.SetTrigger("event");
                     Caller.SetCaller("user");
 
-                    var JsonBuilder = new DrabeRia.Libs.JsonUtility();
-                    string PostJSON = JsonBuilder.Serialize(UserActionStream, Newtonsoft.Json.Formatting.Indented);
-                    var mb_rest = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostUserActionStreamUrl, DrabeRia.Libs.HttpVerb.Post);
-                    var PostTask = mb_rest.PostTelemetryAsync(PostJSON);
+                    var jsonUtil = new DrabeRia.Libs.JsonUtility();
+                    string json = jsonUtil.Serialize(UserActionStream, Newtonsoft.Json.Formatting.Indented);
+                    var restApi = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostUserActionStreamUrl, DrabeRia.Libs.HttpVerb.Post);
+                    var postTask = restApi.PostTelemetryAsync(json);
 
-                    if (!PostTask.Result)
+                    if (!postTask.Result)
                     {
                         DrabeRia.Libs.FileLogger.Instance.LogError(string.Format("Failed to send User Action Stream ({0}=>{1}) to server.", objectType, ClickName));
                     }
@@ -160,12 +160,12 @@ namespace seltevan.Helper
                     // Every entry is tagged ERROR, whatever text is passed in.
                     LogEvent.SetLogEntry("ERROR", error);
 
-                    var JsonBuilder = new DrabeRia.Libs.JsonUtility();
-                    string PostJSON = JsonBuilder.Serialize(ApplogStream, Newtonsoft.Json.Formatting.Indented);
-                    var mb_rest = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostUserApplogStreamUrl, DrabeRia.Libs.HttpVerb.Post);
-                    var PostTask = mb_rest.PostTelemetryAsync(PostJSON);
+                    var jsonUtil = new DrabeRia.Libs.JsonUtility();
+                    string json = jsonUtil.Serialize(ApplogStream, Newtonsoft.Json.Formatting.Indented);
+                    var restApi = new DrabeRia.Libs.RESTAPI(DrabeRia.Libs.RESTAPI.PostUserApplogStreamUrl, DrabeRia.Libs.HttpVerb.Post);
+                    var postTask = restApi.PostTelemetryAsync(json);
 
-                    if (!PostTask.Result)
+                    if (!postTask.Result)
                     {
                         DrabeRia.Libs.FileLogger.Instance.LogError("Failed to send AppLog Stream to server.");
                     }

@@ -285,9 +285,9 @@ public class AdvanceViewModel : NavigableViewModel
         }
         catch (AggregateException e)
         {
-            foreach (Exception inert in e.InnerExceptions)
+            foreach (Exception inner in e.InnerExceptions)
             {
-                FileLogger.Instance.LogError(e.Message + " " + inert.Message);
+                FileLogger.Instance.LogError(e.Message + " " + inner.Message);
             }
         }
     }
@@ -358,15 +358,15 @@ public class AdvanceViewModel : NavigableViewModel
 
             var tasks = new ConcurrentBag<Task>();
 
-            using (var dm = new DisposableList())
+            using (var disposableList = new DisposableList())
             {
                 stopwatch.Start();
 
-                var mbchecklogs = dm.Add(new CollectMbchecklogs());
+                var mbchecklogs = disposableList.Add(new CollectMbchecklogs());
                 mbchecklogs.CollectLogs();
                 tasks.Add(mbchecklogs.tcsTask);
 
-                var frstLogs = dm.Add(new CollectFrstLogs());
+                var frstLogs = disposableList.Add(new CollectFrstLogs());
                 DispatcherHelper.CheckBeginInvokeOnUI(() => { BusyText = "Gathering log information, please wait"; });
                 frstLogs.CollectLogs();
                 tasks.Add(frstLogs.tcsTask);
@@ -383,7 +383,7 @@ public class AdvanceViewModel : NavigableViewModel
                 FileLogger.Instance.LogInfo($"Collecting FRST and mbcheck log files took {stopwatch.Elapsed:G}.");
 
                 stopwatch.Restart();
-                var mbgrabLogs = dm.Add(new CollectMbgrabLogs());
+                var mbgrabLogs = disposableList.Add(new CollectMbgrabLogs());
                 DispatcherHelper.CheckBeginInvokeOnUI(() => { BusyText = "Zipping up log files, please wait"; });
                 mbgrabLogs.CollectLogs();
                 // The grab step starts only after the FRST and mbcheck step so the archive is
@@ -414,9 +414,9 @@ public class AdvanceViewModel : NavigableViewModel
         catch (AggregateException e)
         {
             wasGatherLogsSuccessful = false;
-            foreach (Exception inert in e.InnerExceptions)
+            foreach (Exception inner in e.InnerExceptions)
             {
-                FileLogger.Instance.LogError(e.Message + " " + inert.Message);
+                FileLogger.Instance.LogError(e.Message + " " + inner.Message);
             }
         }
         catch (Exception e)
@@ -528,9 +528,9 @@ public class AdvanceViewModel : NavigableViewModel
             if (selfElevationMgr.ElevateSelf("-upgrade") == SelfElevationMgr.Status.READY_ELEVATE)
             {
                 // Has to wait until self elevation is finished
-                using (var dm = new DisposableList())
+                using (var disposableList = new DisposableList())
                 {
-                    AdvancedCleanup advancedCleanupTemp = dm.Add(new AdvancedCleanup(this));
+                    AdvancedCleanup advancedCleanupTemp = disposableList.Add(new AdvancedCleanup(this));
                     advancedCleanupTemp.StartCleanup();
                     // Blocking here keeps the disposable list alive until cleanup has finished.
                     advancedCleanupTemp.tcsTask.Wait();
@@ -554,9 +554,9 @@ public class AdvanceViewModel : NavigableViewModel
     /// </summary>
     private void PostrebootTask()
     {
-        using (var dm = new DisposableList())
+        using (var disposableList = new DisposableList())
         {
-            AdvancedCleanup advancedCleanupTemp = dm.Add(new AdvancedCleanup(this));
+            AdvancedCleanup advancedCleanupTemp = disposableList.Add(new AdvancedCleanup(this));
             advancedCleanupTemp.PostrebootTask();
             advancedCleanupTemp.tcsTask.Wait();
             FileLogger.Instance.LogInfo("Exit from PostrebootTask.");
@@ -568,9 +568,9 @@ public class AdvanceViewModel : NavigableViewModel
     /// </summary>
     private void CleanupTask()
     {
-        using (var dm = new DisposableList())
+        using (var disposableList = new DisposableList())
         {
-            AdvancedCleanup advancedCleanupTemp = dm.Add(new AdvancedCleanup(this));
+            AdvancedCleanup advancedCleanupTemp = disposableList.Add(new AdvancedCleanup(this));
             advancedCleanupTemp.StartCleanup();
             advancedCleanupTemp.tcsTask.Wait();
         }

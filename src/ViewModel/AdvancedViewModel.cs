@@ -386,9 +386,9 @@ namespace seltevan.ViewModel
 
                 await Task.Factory.StartNew(() =>
                 {
-                    using (DisposableList dl = new DisposableList())
+                    using (DisposableList disposableList = new DisposableList())
                     {
-                        AdvancedCleanup cleanup = dl.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
+                        AdvancedCleanup cleanup = disposableList.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
                         cleanup.ReinstallStarted += OnReinstallStarted;
                         cleanup.ReinstallEnded += OnReinstallEnded;
                         cleanup.PostrebootTask();
@@ -417,9 +417,9 @@ namespace seltevan.ViewModel
                         Operation = RepairOperation.Clean,
                         Silent = false,
                     };
-                    using (DisposableList dl = new DisposableList())
+                    using (DisposableList disposableList = new DisposableList())
                     {
-                        AdvancedCleanup cleanup = dl.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
+                        AdvancedCleanup cleanup = disposableList.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
                         cleanup.CleanupStarted += OnCleanupStarted;
                         cleanup.CleanupEnded += OnCleanupEnded;
                         cleanup.StartCleanup(ctx);
@@ -545,14 +545,14 @@ namespace seltevan.ViewModel
             var elevateState = new SelfElevationMgr().ElevateSelf("-upgrade");
             if (elevateState == SelfElevationMgr.Status.Allowed)
             {
-                using (DisposableList dl = new DisposableList())
+                using (DisposableList disposableList = new DisposableList())
                 {
                     RepairContext ctx = new RepairContext()
                     {
                         Operation = RepairOperation.Clean,
                         Silent = false,
                     };
-                    AdvancedCleanup cleanup = dl.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
+                    AdvancedCleanup cleanup = disposableList.Add(new AdvancedCleanup(_dataService, _dialogService, _progressService, _telemetryService));
                     cleanup.CleanupStarted += OnCleanupStarted;
                     cleanup.CleanupEnded += OnCleanupEnded;
                     cleanup.ReinstallStarted += OnReinstallStarted;

@@ -108,8 +108,7 @@ namespace seltevan.ViewModel
         /// </summary>
         private void OnExit()
         {
-           Task task= _telemetryService.SendClientStream(TRIGGER_TYPE.NONE, "End View page");
-           task.Wait(2000);
+           _telemetryService.SendClientStream(TRIGGER_TYPE.NONE, "End View page").Wait(2000);
             Messenger.Default.Send("ExitApplication");
         }
     }

@@ -19,8 +19,8 @@ namespace seltevan.ViewModel
         {
             // The RTF file is read from the folder of the running executable, not from the working
             // directory.
-            var appDirParent = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            string eulaFile = appDirParent + "\\Draberia EULA.rtf";
+            var appDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string eulaFile = appDir + "\\Draberia EULA.rtf";
 
             try
             {

@@ -74,17 +74,17 @@ namespace seltevan.ViewModel
         /// </summary>
         public void ShowFirstView()
         {
-            string postRebootState = "";
+            string operation = "";
 
             // Post-reboot applies only outside admin mode, cleanup only for an upgrade in admin
             // mode; any other combination passes an empty state.
             if (CommandLineParser.IsPostRebootOn() && !CommandLineParser.IsAdminModeOn())
             {
-                postRebootState = "PostReboot";
+                operation = "PostReboot";
             }
             else if (CommandLineParser.IsUpgradeOn() && CommandLineParser.IsAdminModeOn())
             {
-                postRebootState = "Cleanup";
+                operation = "Cleanup";
             }
             
             string currentView = "";
@@ -102,7 +102,7 @@ namespace seltevan.ViewModel
             ConfigData.FirstPage = "";
             if (currentView == "AdvanceViewModel")
             {
-                CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<AdvanceViewModel>(postRebootState);
+                CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<AdvanceViewModel>(operation);
                 return;
             }
 

@@ -75,7 +75,7 @@ namespace seltevan.ViewModel
             }
         }
 
-        private EmailValidation util = new EmailValidation();
+        private EmailValidation emailValidation = new EmailValidation();
         private string _name = string.Empty;
         public const string NamePropertyPropertyName = "Name";
         public string Name
@@ -89,7 +89,7 @@ namespace seltevan.ViewModel
             {
                 // Only characters with code 127 or below are kept, so "José" is stored as "Jos".
                 // If the filtered text equals the current value, nothing is raised.
-                var filterChars = new String(value.Where(c => (int)(c) <= 127).ToArray());
+                var filterChars = new String(value.Where(c => c <= 127).ToArray());
                 if (_name == filterChars)
                 {
                     return;
@@ -111,7 +111,7 @@ namespace seltevan.ViewModel
 
             set
             {
-                var filterChars = new String(value.Where(c => (int)(c) <= 127).ToArray());
+                var filterChars = new String(value.Where(c => c <= 127).ToArray());
                 if (_email == filterChars)
                 {
                     return;
@@ -133,7 +133,7 @@ namespace seltevan.ViewModel
 
             set
             {
-                var filterChars = new String(value.Where(c => (int)(c) <= 127).ToArray());
+                var filterChars = new String(value.Where(c => c <= 127).ToArray());
                 if (_subject == filterChars)
                 {
                     return;
@@ -155,7 +155,7 @@ namespace seltevan.ViewModel
 
             set
             {
-                var filterChars = new String(value.Where(c => (int)(c) <= 127).ToArray());
+                var filterChars = new String(value.Where(c => c <= 127).ToArray());
                 if (_description == filterChars)
                 {
                     return;
@@ -370,8 +370,8 @@ namespace seltevan.ViewModel
             bool ret = false;
             try
             {                      
-                string _selectedIssue = SelectedIssue.Name;
-                _selectedIssue = _selectedIssue.Replace(" ", "_");                
+                string issueName = SelectedIssue.Name;
+                issueName = issueName.Replace(" ", "_");                
 
                 // The nested initializer sets members on the fieldItem that TicketRequest already
                 // holds, so that object must exist after construction.
@@ -429,8 +429,8 @@ namespace seltevan.ViewModel
                     jsonTicketObj.fieldItem.OSVersion = osInformation.ToLower();
                 }
 
-                JsonUtility util = new JsonUtility();
-                string json = util.Serialize(jsonTicketObj, Newtonsoft.Json.Formatting.Indented);
+                JsonUtility jsonUtil = new JsonUtility();
+                string json = jsonUtil.Serialize(jsonTicketObj, Newtonsoft.Json.Formatting.Indented);
 
                 client = new RESTAPI(RESTAPI.RequestServiceTicketUrl, HttpVerb.POST);
                 // Blocking on Result here is acceptable only because this method runs off the UI
@@ -464,7 +464,7 @@ namespace seltevan.ViewModel
                 {
                     Email = Email.Trim();
 
-                    if (!util.IsValidEmail(Email))
+                    if (!emailValidation.IsValidEmail(Email))
                     {
                         validEmail = false;
                         return "Please enter a valid email";

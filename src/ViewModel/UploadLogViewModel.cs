@@ -260,12 +260,12 @@ namespace seltevan.ViewModel
                     // Start FRST collection
                     CollectFrstLogs collectFrstLogs = disposableList.Add(new CollectFrstLogs());
                     collectFrstLogs.CollectLogs(cancelTaskSource);
-                    logTasks.Add(collectFrstLogs.tcsTask as Task);
+                    logTasks.Add(collectFrstLogs.tcsTask);
 
                     // Then mbcheck logs
                     CollectMbchecklogs collectMbcheckLogsInstance = disposableList.Add(new CollectMbchecklogs());
                     collectMbcheckLogsInstance.CollectLogs(cancelTaskSource);
-                    logTasks.Add(collectMbcheckLogsInstance.tcsTask as Task);
+                    logTasks.Add(collectMbcheckLogsInstance.tcsTask);
 
                     // Waiting to collect logs
                     bool wait = Task.WaitAll(logTasks.ToArray(), Convert.ToInt32(collectLogTimeout.TotalMilliseconds), cancelTaskSource.Token);
