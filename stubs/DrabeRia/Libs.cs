@@ -332,17 +332,7 @@ namespace DrabeRia.Libs
     }
 }
 
-namespace DrabeRia.SELTANIACommon
-{
-    internal static class SeltaniaCommonPlaceholder { }
-}
-
 namespace DrabeRia.Models
 {
     internal static class ModelsPlaceholder { }
-}
-
-namespace DrabeRia.Controls
-{
-    internal static class ControlsPlaceholder { }
 }

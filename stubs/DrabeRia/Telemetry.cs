@@ -18,7 +18,7 @@ namespace DrabeRia.Libs
         CLOSESUPPORT
     }
 
-    /// <summary>Kind of the object a user action came from. The explicit values are the ones the program also casts to.</summary>
+    /// <summary>Kind of the object a user action came from.</summary>
     public enum OBJECT_TYPE
     {
         NONE = 0,
