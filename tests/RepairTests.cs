@@ -162,7 +162,7 @@ namespace seltevan.Tests
                     {
                         vm.EnableFixCheckbox = true;
                         vm.EnableBFEFix = true;
-                        var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                        _ = Task.Delay(500).ContinueWith(t => data.InitClean());
                         vm.FixCommand.Execute(null);
                         Assert.True(vm.IsBusy);
                         await Ui.Until(() => Shown(shown, "not intended for use with Endpoint Protection"));
@@ -338,7 +338,7 @@ namespace seltevan.Tests
                     Ui.Run(async () =>
                     {
                         Nav.NavigateTo(GetStartedPage.Land);
-                        var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                        _ = Task.Delay(500).ContinueWith(t => data.InitClean());
                         vm.RepairCommand.Execute(null);
                         await Ui.Until(() => Nav.CurrentGetStartedPageKey == GetStartedPage.Finished);
                     });

@@ -97,7 +97,7 @@ namespace seltevan.Tests
         }
 
         [Fact]
-        public void Navigation_EachPageKeyReachesItsViewModel()
+        public void Navigation_RemainingPageKeysReachTheirViewModels()
         {
             // Only the keys that no other test reaches.
             var pages = new List<Tuple<object, MainViewPage?, Type>>
@@ -249,7 +249,7 @@ namespace seltevan.Tests
                     var data = new DataService();
                     var land = new LandingPageViewModel(Nav, data, Get<IDialogService>(), Get<ITelemetryService>());
                     Nav.NavigateTo(GetStartedPage.Land);
-                    var init = Task.Delay(500).ContinueWith(t => data.InitClean());
+                    _ = Task.Delay(500).ContinueWith(t => data.InitClean());
                     land.GoToRepairCommand.Execute(null);
                     Assert.True(land.IsBusy);
                     await Ui.Until(() => Nav.CurrentMainPageKey == MainViewPage.Repair);
