@@ -14,7 +14,7 @@ namespace seltevan.DesignTime
         {
             return Task.CompletedTask;
         }
-        public void SendUserActionStream(string ButtonName, string location, OBJECT_TYPE objectType = OBJECT_TYPE.BUTTON)
+        public void SendUserActionStream(string ClickName, string location, OBJECT_TYPE objectType = OBJECT_TYPE.BUTTON)
         {}
     }
 }

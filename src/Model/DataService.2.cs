@@ -205,24 +205,24 @@ namespace seltevan.Model
 
                 FileLogger.Instance.LogDebug("Networking available");
                 ArkApi arkApi = new ArkApi();
-                List<KeyValuePair<ArkApi.MB3VersionType, string>> vts = await arkApi.GetLatestVersions();
-                Version v;
-                foreach (var vt in vts)
+                List<KeyValuePair<ArkApi.MB3VersionType, string>> versions = await arkApi.GetLatestVersions();
+                Version version;
+                foreach (var item in versions)
                 {
-                    v = null;
-                    if (Version.TryParse(vt.Value, out v))
+                    version = null;
+                    if (Version.TryParse(item.Value, out version))
                     {
-                        if (vt.Key == ArkApi.MB3VersionType.GENERIC_INSTALLER)
+                        if (item.Key == ArkApi.MB3VersionType.GENERIC_INSTALLER)
                         {
-                            ConfigData.LatestMB3Installer = v;
+                            ConfigData.LatestMB3Installer = version;
                         }
-                        else if (vt.Key == ArkApi.MB3VersionType.CONTROLLER)
+                        else if (item.Key == ArkApi.MB3VersionType.CONTROLLER)
                         {
-                            ConfigData.LatestMB3Controller = v;
+                            ConfigData.LatestMB3Controller = version;
                         }
-                        else if (vt.Key == ArkApi.MB3VersionType.DATABASE)
+                        else if (item.Key == ArkApi.MB3VersionType.DATABASE)
                         {
-                            ConfigData.LatestMB3Database = v;
+                            ConfigData.LatestMB3Database = version;
                         }
                     }
                    

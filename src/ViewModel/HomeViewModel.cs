@@ -85,7 +85,7 @@ namespace seltevan.ViewModel
             }
         }
 
-        private RelayCommand _getStartCommand;
+        private RelayCommand _getStartedCommand;
 
         public RelayCommand GetStartedCommand
         {
@@ -93,15 +93,15 @@ namespace seltevan.ViewModel
             {
                 // The command is built once on first read and cached, so bindings always get the
                 // same instance.
-                return _getStartCommand
-                    ?? (_getStartCommand = new RelayCommand(
+                return _getStartedCommand
+                    ?? (_getStartedCommand = new RelayCommand(
                     () =>
                     {
-						System.Version OSVersion = System.Environment.OSVersion.Version;
+						System.Version osVersion = System.Environment.OSVersion.Version;
 
 						// Major version 5 covers Windows XP and Server 2003; those systems go to
 						// the FAQ instead of the ticket lookup.
-						if (OSVersion.Major == 5) //This is XP
+						if (osVersion.Major == 5) //This is XP
 						{
 							CommonServiceLocator.ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>().NavigateTo<FaqViewModel>();
 						}

@@ -343,14 +343,14 @@ namespace seltevan.ViewModel
 
             // The blocking submission runs on a pool thread so the UI thread can show the busy
             // indicator meanwhile.
-            bool ret = await Task.Factory.StartNew<bool>(() =>
+            bool ticketCreated = await Task.Factory.StartNew<bool>(() =>
             {
                 return SubmitRequestTicket();
             });    
                     
             IsBusy = false;
             
-            if (ret)
+            if (ticketCreated)
             {    
                 ViewModelFirstNavigationService navService = ServiceLocator.Current.GetInstance<ViewModelFirstNavigationService>();
                 // The upload page receives the caller's name as its navigation parameter.
@@ -367,7 +367,7 @@ namespace seltevan.ViewModel
         bool SubmitRequestTicket()
         {
             RESTAPI client = null;           
-            bool ret = false;
+            bool created = false;
             try
             {                      
                 string issueName = SelectedIssue.Name;
@@ -435,7 +435,7 @@ namespace seltevan.ViewModel
                 client = new RESTAPI(RESTAPI.RequestServiceTicketUrl, HttpVerb.POST);
                 // Blocking on Result here is acceptable only because this method runs off the UI
                 // thread.
-                ret = client.PostTicketRequestAsync(json).Result;
+                created = client.PostTicketRequestAsync(json).Result;
             }
             catch (ClientApplicationException e)
             {
@@ -446,7 +446,7 @@ namespace seltevan.ViewModel
                 FileLogger.Instance.LogError(e.GetBaseException().Message);
             }
 
-            return ret;
+            return created;
         }
         #region IDataErrorInfo
 
